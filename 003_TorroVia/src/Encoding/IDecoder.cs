@@ -1,0 +1,32 @@
+using System.IO;
+
+namespace TorroVia.Encoding
+{
+	/// <summary>
+	/// Simple interface for reading from a source stream, decoding,
+	/// and writing the decoded values to a destination stream.
+	/// The interface supports streaming and does not maintain
+	/// references to the streams once an operation is complete.
+	/// This interface does not require buffered streams.
+	/// Source and destination must be valid.
+	/// </summary>
+	public interface IDecoder
+	{
+		///<summary>
+		/// Causes a decode to occur from a source stream to a destination stream.
+		/// This interface does not require buffered streams.
+		///</summary>
+		void Decode(Stream source, Stream destination);
+
+		///<summary>
+		/// Accesses the default mime-type for the decoder.
+		/// This feature usually allows the decoder to be employed more simply as its properties
+		/// can be inspected by the calling component.
+		///</summary>
+		string MimeType
+		{
+			// Callers read this to choose a decoder without knowing its type.
+			get;
+		}
+	}
+}
