@@ -250,7 +250,7 @@ namespace TorroVia.Net
 
 					// Application data that came in with the handshake is decrypted now, so the
 					// first Read returns it from _buffer.
-					byte [] b = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), out err, out toss);
+					byte [] b = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref toss);
 
 					if(b!=null && b.Length>0)
 						_buffer.Write(b);
@@ -493,7 +493,7 @@ namespace TorroVia.Net
 								while(!neededmoredata)
 								{
 									// process the reply cryptobuffer
-									byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), out err, out tosend);
+									byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref tosend);
 
 									if(err==0)
 									{
@@ -692,7 +692,7 @@ namespace TorroVia.Net
 							while(!neededmoredata)
 							{
 								// process the reply cryptobuffer
-								byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), out err, out tosend);
+								byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref tosend);
 
 								if(err==0)
 								{

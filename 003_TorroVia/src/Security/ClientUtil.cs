@@ -153,13 +153,13 @@ namespace TorroVia.Security
 
 			// On an incomplete message the buffers are not read back, so message keeps the
 			// original descriptor.
-			if( status != (int)SecurityErrors.SEC_E_INCOMPLETE_MESSAGE )
+			if( status != (int)SSPI.SEC_E_INCOMPLETE_MESSAGE )
 			{
 				message = SecBufferDesc.FromIntPtr(msgptr);
 			}
 			SecBufferDesc.Free(msgptr);
 
-			if( status == 0 || status == (int)SecurityErrors.SEC_I_RENEGOTIATE )
+			if( status == 0 || status == (int)SSPI.SEC_I_RENEGOTIATE )
 			{
 				byte[] plain = null;
 				byte[] extradata = null;
@@ -185,12 +185,12 @@ namespace TorroVia.Security
 				}
 				// The handshake resumes without reading first. Its leftover bytes replace any
 				// extra found in this record.
-				if( status == (int)SecurityErrors.SEC_I_RENEGOTIATE )
+				if( status == (int)SSPI.SEC_I_RENEGOTIATE )
 				{
 					extra = NegotiateLoop(socket, false);
 				}
 			}
-			else if( status == (int)SecurityErrors.SEC_E_INCOMPLETE_MESSAGE )
+			else if( status == (int)SSPI.SEC_E_INCOMPLETE_MESSAGE )
 			{
 				extra = buffer;
 			}

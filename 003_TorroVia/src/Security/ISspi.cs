@@ -129,6 +129,44 @@ namespace TorroVia.Security
 		public IntPtr pvExtraPolicyStatus;
 	}
 
+	[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)]
+	internal struct SSL_EXTRA_CERT_CHAIN_POLICY_PARA
+	{
+		public uint cbSize;
+		public uint dwAuthType;
+		public uint fdwChecks;
+		public IntPtr pwszServerName;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)]
+	internal struct SCHANNEL_CRED
+	{
+		public int dwVersion;
+		public int cCreds;
+		public IntPtr paCred;
+		public IntPtr hRootStore;
+		public int cMappers;
+		public IntPtr aphMappers;
+		public int cSupportedAlgs;
+		public IntPtr palgSupportedAlgs;
+		public int grbitEnabledProtocols;
+		public int dwMinimumCipherStrength;
+		public int dwMaximumCipherStrength;
+		public int dwSessionLifespan;
+		public int dwFlags;
+		public int dwCredFormat;
+	}
+
+	[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)]
+	internal struct SecPkgContext_StreamSizes
+	{
+		public int cbHeader;
+		public int cbTrailer;
+		public int cbMaximumMessage;
+		public int cBuffers;
+		public int cbBlockSize;
+	}
+
 	// Our interface to all Win32 calls.
 	internal interface ISspi
 	{

@@ -88,12 +88,12 @@ namespace TorroVia.Security
 			int outflags = 0;
 			SecBufferDesc outbuffers = new SecBufferDesc();
 			SecBufferDesc inbuffers = null;
-			outbuffers.Add(SECBUFFER.TOKEN, BitConverter.GetBytes((int)1));
+			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, BitConverter.GetBytes((int)1));
 			IntPtr obptr = outbuffers.ToPtr();
 			SspiProxy.SSPI.ApplyControlToken(this._context, obptr);
 			SecBufferDesc.Free(obptr);
 			outbuffers.Clear();
-			outbuffers.Add(SECBUFFER.TOKEN, null);
+			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, null);
 			inbuffers = null;
 			Process(ref inbuffers, ref outbuffers, ref outflags);
 			if (outbuffers[0].Data != null && outbuffers[0].Data.Length > 0)
@@ -113,10 +113,10 @@ namespace TorroVia.Security
 			byte[] decrypted = null;
 			extra = null;
 			SecBufferDesc inbuffer = new SecBufferDesc();
-			inbuffer.Add(SECBUFFER.DATA, buffer);
-			inbuffer.Add(SECBUFFER.EMPTY, null);
-			inbuffer.Add(SECBUFFER.EMPTY, null);
-			inbuffer.Add(SECBUFFER.EMPTY, null);
+			inbuffer.Add(InputBuffer.SECBUFFER_DATA, buffer);
+			inbuffer.Add(InputBuffer.SECBUFFER_EMPTY, null);
+			inbuffer.Add(InputBuffer.SECBUFFER_EMPTY, null);
+			inbuffer.Add(InputBuffer.SECBUFFER_EMPTY, null);
 			IntPtr inptr = inbuffer.ToPtr();
 			status = SspiProxy.SSPI.DecryptMessage(_context, inptr, 0, IntPtr.Zero);
 			inbuffer = SecBufferDesc.FromIntPtr(inptr);
@@ -128,11 +128,11 @@ namespace TorroVia.Security
 				// in the later buffers, with the types SSPI gives them.
 				for (int i=1; i < inbuffer.Count; i++)
 				{
-					if (inbuffer[i]._type == SECBUFFER.DATA)
+					if (inbuffer[i]._type == InputBuffer.SECBUFFER_DATA)
 					{
 						dat = inbuffer[i].Data;
 					}
-					if (inbuffer[i]._type == SECBUFFER.EXTRA)
+					if (inbuffer[i]._type == InputBuffer.SECBUFFER_EXTRA)
 					{
 						ext = inbuffer[i].Data;
 					}
@@ -182,12 +182,12 @@ namespace TorroVia.Security
 			SecPkgContext_StreamSizes sizes;
 			sizes = new SecPkgContext_StreamSizes();
 
-			SspiProxy.SSPI.QueryContextAttributesSize(_context, SECPKG_ATTR.STREAM_SIZES, ref sizes);
+			SspiProxy.SSPI.QueryContextAttributesSize(_context, SecurityConstants.SECPKG_ATTR_STREAM_SIZES, ref sizes);
 			SecBufferDesc outbuffer = new SecBufferDesc();
-			outbuffer.Add(SECBUFFER.STREAM_HEADER, new byte[sizes.cbHeader]);
-			outbuffer.Add(SECBUFFER.DATA, buffer);
-			outbuffer.Add(SECBUFFER.STREAM_TRAILER, new byte[sizes.cbTrailer]);
-			outbuffer.Add(SECBUFFER.EMPTY, null);
+			outbuffer.Add(InputBuffer.SECBUFFER_STREAM_HEADER, new byte[sizes.cbHeader]);
+			outbuffer.Add(InputBuffer.SECBUFFER_DATA, buffer);
+			outbuffer.Add(InputBuffer.SECBUFFER_STREAM_TRAILER, new byte[sizes.cbTrailer]);
+			outbuffer.Add(InputBuffer.SECBUFFER_EMPTY, null);
 			IntPtr outptr = outbuffer.ToPtr();
 			int result = SspiProxy.SSPI.EncryptMessage(_context, 0, outptr, 0);
 			outbuffer = SecBufferDesc.FromIntPtr(outptr);
@@ -249,8 +249,8 @@ namespace TorroVia.Security
 				inbuffers.Clear();
 				// The whole buffered input goes in as one token; the second, empty buffer is where
 				// SSPI reports any unused trailing bytes as EXTRA.
-				inbuffers.Add(SECBUFFER.TOKEN, fromserver.Copy(0, fromserver.Length));
-				inbuffers.Add(SECBUFFER.EMPTY, null);
+				inbuffers.Add(InputBuffer.SECBUFFER_TOKEN, fromserver.Copy(0, fromserver.Length));
+				inbuffers.Add(InputBuffer.SECBUFFER_EMPTY, null);
 				outbuffers = null;
 				status = Process(ref inbuffers, ref outbuffers, ref outflags);
 				bool send = true;
@@ -286,7 +286,7 @@ namespace TorroVia.Security
 				{
 					// Bytes past the end of the handshake are handed back to the caller as the
 					// start of application data instead of being dropped.
-					if (inbuffers[1]._type == SECBUFFER.EXTRA)
+					if (inbuffers[1]._type == InputBuffer.SECBUFFER_EXTRA)
 					{
 						extra = fromserver.Copy(fromserver.Length - inbuffers[1].Data.Length, inbuffers[1].Data.Length);
 					}
@@ -302,7 +302,7 @@ namespace TorroVia.Security
 				// added to it.
 				if (status != unchecked((int)0x80090318) && status != 0x90320)
 				{
-					if (inbuffers[1]._type == SECBUFFER.EXTRA)
+					if (inbuffers[1]._type == InputBuffer.SECBUFFER_EXTRA)
 					{
 						// Removes the consumed prefix; for example with 100 buffered bytes and 30
 						// EXTRA bytes, the first 70 are cut and 30 remain.
@@ -319,8 +319,9 @@ namespace TorroVia.Security
 		}
 
 		/// <summary>
-		/// Runs one AcceptSecurityContext step. On the first call it allocates the 8-byte context
-		/// handle and passes it as the new context; later calls pass the existing handle.
+		/// Runs one AcceptSecurityContext step. On the first call it allocates the context handle,
+		/// two pointer-sized values, and passes it as the new context; later calls pass the
+		/// existing handle.
 		/// outputbuffers gets a single empty token buffer when null.
 		/// </summary>
 		int Process(ref SecBufferDesc inputbuffers, ref SecBufferDesc outputbuffers, ref int dwSSPIOutFlags)
@@ -341,7 +342,7 @@ namespace TorroVia.Security
 			}
 			else
 			{
-				_context = Marshal.AllocHGlobal(8);
+				_context = Marshal.AllocHGlobal(IntPtr.Size * 2);
 				newctx = _context;
 			}
 			if (inputbuffers != null)
@@ -351,7 +352,7 @@ namespace TorroVia.Security
 			if (outputbuffers == null)
 			{
 				outputbuffers = new SecBufferDesc();
-				outputbuffers.Add(SECBUFFER.TOKEN, null);
+				outputbuffers.Add(InputBuffer.SECBUFFER_TOKEN, null);
 			}
 			IntPtr outbuffptr = outputbuffers.ToPtr();
 			SECURITY_STATUS = SspiProxy.SSPI.AcceptSecurityContext(this._credential.Handle, ctx, inptr, dwSSPIFlags, 16, newctx, outbuffptr, ref dwSSPIOutFlags, IntPtr.Zero);
@@ -392,7 +393,7 @@ namespace TorroVia.Security
 			Certificate cert = null;
 			IntPtr certptr = IntPtr.Zero;
 			int status = 0;
-			status = SspiProxy.SSPI.QueryContextAttributesCertificate(_context, SECPKG_ATTR.REMOTE_CERT_CONTEXT, ref certptr);
+			status = SspiProxy.SSPI.QueryContextAttributesCertificate(_context, SecurityConstants.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref certptr);
 			if (status == 0)
 			{
 				cert = new Certificate(certptr);
