@@ -1,0 +1,2 @@
+#!/bin/sh
+echo "portsetup.bat ran from $(dirname "$0")"
