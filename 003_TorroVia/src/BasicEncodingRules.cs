@@ -29,8 +29,6 @@ namespace TorroVia
 			sid = Convert.ToByte(b & 0x7F);
 			while((b & 0x80) > 0)
 			{
-				sid <<= 7;
-				sid |= Convert.ToByte(b & 0x7F);
 				next = memorystream.ReadByte();
 				// A continuation byte with nothing after it ends the value early, and the bits
 				// gathered so far are returned.
@@ -39,6 +37,8 @@ namespace TorroVia
 					break;
 				}
 				b = (byte)next;
+				sid <<= 7;
+				sid |= Convert.ToByte(b & 0x7F);
 			}
 
 			return sid;
@@ -175,8 +175,8 @@ namespace TorroVia
 		{
 			MemoryStream memorystream = new MemoryStream();
 			byte bytecount = 0x01;
-			// bits above the lowest seven, shifted without sign extension
-			UInt32 newval = (UInt32)val >> 7;
+			// bits above the lowest seven (of ~val when negative), leaving room for the sign bit
+			UInt32 newval = (UInt32)(val < 0 ? ~val : val) >> 7;
 
 			memorystream.WriteByte((byte)val);
 			while(newval != 0)
@@ -422,13 +422,13 @@ namespace TorroVia
 		public static Int32 ToInteger32(MemoryStream memorystream)
 		{
 			// Bytes are shifted into a 32-bit value, so only the last four survive a longer
-			// encoding. No sign extension is applied, so 0xFF reads back as 255.
+			// encoding. The first byte is sign-extended, so 01 FF reads back as -1.
 			UInt64 len = LimitToRemaining(memorystream, ToLength(memorystream));
 			Int32 val = 0;
 
 			if(len > 0)
 			{
-				val = (byte)memorystream.ReadByte();
+				val = (sbyte)memorystream.ReadByte();
 				len--;
 				while(len > 0)
 				{

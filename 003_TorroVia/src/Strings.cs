@@ -79,9 +79,8 @@ namespace TorroVia
 							while((delim = v.IndexOf(_delimeter)) != -1)
 							{
 								string first = v.Substring(0, delim);
-								// Each element before a delimiter is trimmed, but the last element
-								// is added as it stands. Empty elements between adjacent
-								// delimiters are kept.
+								// Each element is trimmed, the last one too. Empty elements between
+								// adjacent delimiters are kept.
 								first = first.Trim();
 
 								this.Add(first);
@@ -94,7 +93,7 @@ namespace TorroVia
 							// A trailing delimiter does not add an empty last element.
 							if(v.Length > 0)
 							{
-								this.Add(v);
+								this.Add(v.Trim());
 							}
 						}
 						else this.Add(v);

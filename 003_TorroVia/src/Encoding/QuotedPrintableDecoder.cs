@@ -59,7 +59,8 @@ namespace TorroVia.Encoding
 					if( addnewline )
 						line += "\r\n";
 				
-					byte[] buff = System.Text.Encoding.Default.GetBytes(line);
+					// ISO-8859-1 turns each char back into the octet of the same code.
+					byte[] buff = System.Text.Encoding.GetEncoding(28591).GetBytes(line);
 					destination.Write(buff,0,buff.Length);
 					destination.Flush();
 				}
@@ -87,7 +88,7 @@ namespace TorroVia.Encoding
 			string temp = val.Remove(0,1);//remove the "="
 			byte[] b = new byte[1];
 			b[0] = byte.Parse(temp,NumberStyles.HexNumber);
-			ret = System.Text.Encoding.Default.GetString(b);
+			ret = System.Text.Encoding.GetEncoding(28591).GetString(b);
 			return ret;
 		}
 	}

@@ -40,7 +40,7 @@ namespace TorroVia.Encoding
 			int bytecount = 0; 
 			while( ( read = br.Read(buff,0,BUFFER_SIZE) ) > 0 )
 			{
-				bytecount = System.Text.Encoding.UTF7.GetEncoder().GetByteCount(buff,0,read,false);
+				bytecount = System.Text.Encoding.UTF7.GetEncoder().GetByteCount(buff,0,read,true);
 				temp = new byte[bytecount];
 				read = System.Text.Encoding.UTF7.GetEncoder().GetBytes(buff,0,read,temp,0,true);
 				destination.Write(temp,0,read);

@@ -49,8 +49,8 @@ namespace TorroVia.Encoding.Asn
 			int  value = (int)_integer;
 			byte l = 1;		// length of value
 			// Shifting by 7 keeps the top bit free for the sign, so 128 encodes as 02 02 00 80
-			// rather than 02 01 80.
-			uint bits = (uint)((value < 0 ? -value : value) >> 7);
+			// rather than 02 01 80. A negative value counts the bits of ~value, so -128 is 02 01 80.
+			uint bits = (uint)((value < 0 ? ~value : value) >> 7);
 
 			b.Write( (byte)(value & 0xff) );
 			while (bits > 0)

@@ -83,8 +83,7 @@ namespace TorroVia.Encoding.Asn
 				}
 				else
 				{
-					// length 0, so take all of it
-					buffer.Cut(0, 1);
+					// length 0, so there are no contents to take
 					return;
 				}
 				
