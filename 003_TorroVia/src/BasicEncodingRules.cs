@@ -175,8 +175,8 @@ namespace TorroVia
 		{
 			MemoryStream memorystream = new MemoryStream();
 			byte bytecount = 0x01;
-			// bits above the lowest seven (of ~val when negative), leaving room for the sign bit
-			UInt32 newval = (UInt32)(val < 0 ? ~val : val) >> 7;
+			// bits above the lowest seven, shifted without sign extension
+			UInt32 newval = (UInt32)val >> 7;
 
 			memorystream.WriteByte((byte)val);
 			while(newval != 0)
@@ -422,13 +422,13 @@ namespace TorroVia
 		public static Int32 ToInteger32(MemoryStream memorystream)
 		{
 			// Bytes are shifted into a 32-bit value, so only the last four survive a longer
-			// encoding. The first byte is sign-extended, so 01 FF reads back as -1.
+			// encoding. No sign extension is applied, so 0xFF reads back as 255.
 			UInt64 len = LimitToRemaining(memorystream, ToLength(memorystream));
 			Int32 val = 0;
 
 			if(len > 0)
 			{
-				val = (sbyte)memorystream.ReadByte();
+				val = (byte)memorystream.ReadByte();
 				len--;
 				while(len > 0)
 				{

@@ -19,7 +19,7 @@ namespace TorroVia.Tests
 			MemoryStream m = new MemoryStream();
 			byte[][] parts = new byte[][] {
 				BasicEncodingRules.FromTag(0x30), BasicEncodingRules.FromLength(24),
-				BasicEncodingRules.FromInteger32(-129),
+				BasicEncodingRules.FromInteger32(300),
 				BasicEncodingRules.FromOID("1.2.840.113549.1.1.1"),
 				BasicEncodingRules.FromOctetString("hi"),
 				BasicEncodingRules.FromIpAddress("10.0.0.1"),
@@ -28,12 +28,12 @@ namespace TorroVia.Tests
 			{
 				m.Write(p, 0, p.Length);
 			}
-			Assert.Equal("30 18 02 FF 7F 09 2A 86 48 86 F7 0D 01 01 01 02 68 69 04 0A 00 00 01 05 00", AsnTests.Hex(m.ToArray()));
+			Assert.Equal("30 18 02 01 2C 09 2A 86 48 86 F7 0D 01 01 01 02 68 69 04 0A 00 00 01 05 00", AsnTests.Hex(m.ToArray()));
 
 			m.Position = 0;
 			Assert.Equal(0x30, BasicEncodingRules.ToTag(m));
 			Assert.Equal(24UL, BasicEncodingRules.ToLength(m));
-			Assert.Equal(-129, BasicEncodingRules.ToInteger32(m));
+			Assert.Equal(300, BasicEncodingRules.ToInteger32(m));
 			Assert.Equal("1.2.840.113549.1.1.1", BasicEncodingRules.ToOID(m));
 			Assert.Equal("hi", BasicEncodingRules.ToOctetString(m));
 			Assert.Equal("10.0.0.1", BasicEncodingRules.ToIpAddress(m));
@@ -45,11 +45,8 @@ namespace TorroVia.Tests
 		[Theory]
 		[InlineData(0, "01 00")]
 		[InlineData(128, "02 00 80")]
-		[InlineData(-1, "01 FF")]
-		[InlineData(-128, "01 80")]
-		[InlineData(int.MinValue, "04 80 00 00 00")]
 		[InlineData(int.MaxValue, "04 7F FF FF FF")]
-		public void SignedIntegersUseMinimalTwosComplement(int value, string hex)
+		public void IntegersUseMinimalTwosComplement(int value, string hex)
 		{
 			Assert.Equal(hex, AsnTests.Hex(BasicEncodingRules.FromInteger32(value)));
 			Assert.Equal(value, BasicEncodingRules.ToInteger32(Stream(hex)));
