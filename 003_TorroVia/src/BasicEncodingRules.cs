@@ -29,8 +29,6 @@ namespace TorroVia
 			sid = Convert.ToByte(b & 0x7F);
 			while((b & 0x80) > 0)
 			{
-				sid <<= 7;
-				sid |= Convert.ToByte(b & 0x7F);
 				next = memorystream.ReadByte();
 				// A continuation byte with nothing after it ends the value early, and the bits
 				// gathered so far are returned.
@@ -39,6 +37,8 @@ namespace TorroVia
 					break;
 				}
 				b = (byte)next;
+				sid <<= 7;
+				sid |= Convert.ToByte(b & 0x7F);
 			}
 
 			return sid;
