@@ -240,7 +240,7 @@ namespace TorroVia.Net
 				// application stream.
 				byte [] toss = _sslutil.Negotiate(_client);
 
-				if(toss!=null && toss.Length>0)
+				while(toss!=null && toss.Length>0)
 				{
 					_cryptobuffer.Write(toss);
 
@@ -255,9 +255,14 @@ namespace TorroVia.Net
 					if(b!=null && b.Length>0)
 						_buffer.Write(b);
 
-					// Leftover bytes form an incomplete record and are kept for the next Read.
-					if(toss!=null && toss.Length>0)
+					// Leftover bytes of an incomplete record are kept for the next Read; whole
+					// records left over are decrypted by the next pass.
+					if(err!=0)
+					{
 						_cryptobuffer.Write(toss);
+
+						toss = null;
+					}
 				}
 			}
 
