@@ -51,11 +51,14 @@ namespace Examples
 				tcp.Write(tcp.Search(Encoding.ASCII.GetBytes("\r\n")));
 				tcp.Close();
 			});
+			server.IsBackground = true;
 			server.Start();
 
 			Tcp client = new Tcp();
 			client.SecureProtocol = SecureProtocol.Auto;
 			StreamTraceConsumer trace = new StreamTraceConsumer(Console.OpenStandardOutput(), client);
+			trace.SendPrompt = "client sends: ";
+			trace.ReceivePrompt = "client receives: ";
 			trace.Start();
 			client.Connect("localhost", ((IPEndPoint)listener.LocalEndpoint).Port);
 			client.Write(Encoding.ASCII.GetBytes("Hello over SSL\r\n"));
