@@ -118,6 +118,42 @@ namespace TorroVia.Tests
 			}
 		}
 
+		/// <summary>
+		/// A destination that speaks first: a one-connection SOCKS server sends its reply and the
+		/// destination's first line in one send, and that line stays for the Tcp.
+		/// </summary>
+		[Theory]
+		[InlineData(4)]
+		[InlineData(5)]
+		public void LineThatCameWithTheProxysReplyIsKept(int version)
+		{
+			int port = Peer.Serve(peer =>
+			{
+				byte[] b = new byte[256];
+				peer.Read(b, 0, b.Length);
+				if (version == 5)
+				{
+					peer.Write(new byte[] { 5, 0 });
+					peer.Read(b, 0, b.Length);
+				}
+				byte[] line = Peer.Bytes("220 ready\r\n");
+				byte[] reply = new byte[(version == 4 ? 8 : 10) + line.Length];
+				reply[0] = (byte)(version == 4 ? 0 : 5);
+				reply[1] = (byte)(version == 4 ? 90 : 0);
+				reply[3] = 1; // SOCKS5's address type, IPv4
+				line.CopyTo(reply, reply.Length - line.Length);
+				peer.Write(reply);
+				peer.Read(b, 0, b.Length);
+			});
+			IProxy proxy = version == 4 ? (IProxy)new Socks4Proxy("127.0.0.1", port, "") : new Socks5Proxy("127.0.0.1", port, "", "");
+			using (Tcp tcp = new Tcp(proxy))
+			{
+				tcp.Timeout = 5000;
+				tcp.Connect("127.0.0.1", 25);
+				Assert.Equal("220 ready\r\n", System.Text.Encoding.ASCII.GetString(tcp.Search(Peer.Bytes("\r\n"))));
+			}
+		}
+
 		[Fact]
 		public void RefusalsRaiseProxyExceptionWithTheServersCode()
 		{

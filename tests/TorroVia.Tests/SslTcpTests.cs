@@ -69,7 +69,7 @@ namespace TorroVia.Tests
 			client.Write(Ascii("answer"));
 			Assert.Equal("answer", Read(server));
 			client.Close();
-			Assert.Contains("90317", Assert.Throws<ApplicationException>(() => Read(server)).Message);
+			Assert.Equal("", Read(server));
 			string wire;
 			lock( _relay.Wire )
 			{
@@ -78,6 +78,49 @@ namespace TorroVia.Tests
 			Assert.Contains("127.0.0.1", wire);
 			Assert.DoesNotContain("first", wire);
 			Assert.DoesNotContain("answer", wire);
+		}
+
+		[Fact]
+		public void PeersShutdownEndsTheStreamAfterWhatCameBeforeIt()
+		{
+			Tcp server = Server("ip", false), client = Client();
+			Assert.Null(Open(client, server, false));
+			server.Write(Ascii("BYE\r\n"));
+			server.Close();
+			Assert.Equal("BYE\r\n", Encoding.ASCII.GetString(client.Search(Ascii("\r\n"))));
+			Assert.Equal("", Read(client));
+		}
+
+		[Fact]
+		public void WriteLargerThanOneRecordArrivesWhole()
+		{
+			Tcp server = Server("ip", false), client = Client();
+			Assert.Null(Open(client, server, false));
+			byte[] data = new byte[100000];
+			new Random(1).NextBytes(data);
+			Exception error = null;
+			Thread writer = new Thread(() =>
+			{
+				try
+				{
+					client.Write(data);
+				}
+				catch( Exception e )
+				{
+					error = e;
+				}
+			});
+			writer.Start();
+			MemoryStream got = new MemoryStream();
+			byte[] buffer = new byte[8192];
+			int n;
+			while( got.Length < data.Length && (n = server.Read(buffer, 0, buffer.Length)) > 0 )
+			{
+				got.Write(buffer, 0, n);
+			}
+			Assert.True(writer.Join(10000));
+			Assert.Null(error);
+			Assert.Equal(data, got.ToArray());
 		}
 
 		[Fact]
@@ -244,7 +287,7 @@ namespace TorroVia.Tests
 						}
 						if( from.Available > 0 )
 						{
-							n += from.Receive(buffer, n, from.Available, SocketFlags.None);
+							n += from.Receive(buffer, n, Math.Min(from.Available, buffer.Length - n), SocketFlags.None);
 						}
 						to.Send(buffer, half, n - half, SocketFlags.None);
 						lock( Wire )

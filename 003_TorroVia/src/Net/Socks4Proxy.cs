@@ -117,7 +117,7 @@ namespace TorroVia.Net
 
 			while (!done)
 			{
-				size = s.Receive(response);
+				size = s.Receive(response, 8 - val.Length, SocketFlags.None);
 
 				if (size == 0)
 				{

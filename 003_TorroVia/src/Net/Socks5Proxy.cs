@@ -227,7 +227,7 @@ namespace TorroVia.Net
 
 			while (!done)
 			{
-				size = s.Receive(response);
+				size = s.Receive(response, 10 - val.Length, SocketFlags.None);
 
 				if (size == 0)
 				{

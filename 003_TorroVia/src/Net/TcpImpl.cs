@@ -408,11 +408,15 @@ namespace TorroVia.Net
 					// encrypt this!!!
 					ByteBuffer bb = new ByteBuffer(buffer, offset, size);
 
-					// The whole slice is encrypted as one unit and sent in one Send call.
-					byte [] encrypted = _sslutil.Encrypt(bb.Cut(0, bb.Length));
+					// The slice is encrypted and sent in records of at most 16,384 bytes, the
+					// largest that SSL and TLS carry.
+					while(bb.Length>0)
+					{
+						byte [] encrypted = _sslutil.Encrypt(bb.Cut(0, Math.Min(bb.Length, 16384)));
 
-					// replace the buffer!!!
-					_client.Send(encrypted, 0, encrypted.Length, flags);
+						// replace the buffer!!!
+						_client.Send(encrypted, 0, encrypted.Length, flags);
+					}
 				}
 				else
 					_client.Send(buffer, offset, size, flags);

@@ -133,8 +133,8 @@ namespace TorroVia.Security
 		/// <summary>
 		/// Returns the plaintext, or null if there is none. status receives the SSPI result. extra
 		/// receives bytes that belong to the next record. On an incomplete message, extra is the
-		/// whole input, which must be passed again together with more received data. Other errors
-		/// throw.
+		/// whole input, which must be passed again together with more received data. The peer's
+		/// shutdown gives no plaintext. Other errors throw.
 		/// </summary>
 		public byte[] Decrypt(Socket socket, byte[] buffer, ref int status, ref byte[] extra)
 		{
@@ -194,7 +194,8 @@ namespace TorroVia.Security
 			{
 				extra = buffer;
 			}
-			else
+			// The peer has shut the connection down: no plaintext, and no error.
+			else if( status != (int)SSPI.SEC_I_CONTEXT_EXPIRED )
 			{
 				throw new System.ApplicationException("Error decrypting message(0x" + status.ToString("X2") + ")");
 			}

@@ -106,7 +106,7 @@ namespace TorroVia.Security
 		/// <summary>
 		/// Decrypts one buffer in place. status is set to the SSPI result; extra gets leftover
 		/// bytes, or the whole input when the message is incomplete (0x80090318) so the caller can
-		/// add more and retry. Any other failure throws.
+		/// add more and retry. The peer's shutdown gives no plaintext. Any other failure throws.
 		/// </summary>
 		public byte[] Decrypt(Socket socket, byte[] buffer, ref int status, ref byte[] extra)
 		{
@@ -164,7 +164,8 @@ namespace TorroVia.Security
 				{
 					extra = buffer;
 				}
-				else
+				// The peer has shut the connection down: no plaintext, and no error.
+				else if (status != SspiProxy.SSPI.SEC_I_CONTEXT_EXPIRED)
 				{
 					throw new ApplicationException("Error decrypting message(0x" + status.ToString("X2") + ")");
 				}

@@ -41,6 +41,7 @@ namespace TorroVia.Security
 			internal const int SEC_E_OK = 0;
 			internal const int SEC_I_CONTINUE_NEEDED = 0x00090312;
 			internal const int SEC_I_INCOMPLETE_CREDENTIALS = 0x00090320;
+			internal const int SEC_I_CONTEXT_EXPIRED = 0x00090317;
 			internal const int SEC_I_RENEGOTIATE = 0x00090321;
 			internal const int SEC_E_INCOMPLETE_MESSAGE = unchecked((int)0x80090318);
 
