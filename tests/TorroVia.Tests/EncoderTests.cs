@@ -131,5 +131,21 @@ namespace TorroVia.Tests
 			Assert.Equal(expectedHex, System.BitConverter.ToString(encoded).Replace("-", " "));
 			Assert.Equal(utf8, Run(decoder, encoded));
 		}
+
+		// A character whose bytes straddle the decoders' 4,096-byte reads comes out whole.
+		[Fact]
+		public void TextDecodersKeepACharacterSplitAcrossReads()
+		{
+			string eight = new string('a', 4095) + "\u00e9", sixteen = new string('a', 2047) + "\U0001F389";
+			Assert.Equal(eight, Decode(new Utf8Decoder(), System.Text.Encoding.UTF8, eight));
+			Assert.Equal(eight, Decode(new Utf7Decoder(), System.Text.Encoding.UTF7, eight));
+			Assert.Equal(sixteen, Decode(new UnicodeDecoder(), System.Text.Encoding.Unicode, sixteen));
+			Assert.Equal(sixteen, Decode(new BigEndianUnicodeDecoder(), System.Text.Encoding.BigEndianUnicode, sixteen));
+		}
+
+		private static string Decode(IDecoder decoder, System.Text.Encoding encoding, string text)
+		{
+			return System.Text.Encoding.UTF8.GetString(Run(decoder, encoding.GetBytes(text)));
+		}
 	}
 }

@@ -23,13 +23,14 @@ namespace TorroVia.Encoding
 			char[] cbuffer = null;
 			int iRead = 0;
 			int cRead = 0;
+			System.Text.Decoder decoder = System.Text.Encoding.BigEndianUnicode.GetDecoder();
 			// GetChars returns the number of characters produced, and that number is reused as the
 			// write count.
 			while ((iRead = source.Read(buffer, 0, 4096)) > 0)
 			{
-				cRead = System.Text.Encoding.BigEndianUnicode.GetDecoder().GetCharCount(buffer, 0, iRead);
+				cRead = decoder.GetCharCount(buffer, 0, iRead);
 				cbuffer = new char[cRead];
-				iRead = System.Text.Encoding.BigEndianUnicode.GetDecoder().GetChars(buffer, 0, iRead, cbuffer, 0);
+				iRead = decoder.GetChars(buffer, 0, iRead, cbuffer, 0);
 				bw.Write(cbuffer, 0, iRead);
 			}
 		}

@@ -37,11 +37,12 @@ namespace TorroVia.Encoding
 			char[] temp = null;
 			int read = 0;
 			int charcount = 0; 
+			System.Text.Decoder decoder = System.Text.Encoding.Unicode.GetDecoder();
 			while( ( read = source.Read(buff,0,BUFFER_SIZE) ) > 0 )
 			{
-				charcount = System.Text.Encoding.Unicode.GetDecoder().GetCharCount(buff,0,read);
+				charcount = decoder.GetCharCount(buff,0,read);
 				temp = new char[charcount];
-				read = System.Text.Encoding.Unicode.GetDecoder().GetChars(buff,0,read,temp,0);
+				read = decoder.GetChars(buff,0,read,temp,0);
 				bw.Write(temp,0,read);
 			}
 		}
