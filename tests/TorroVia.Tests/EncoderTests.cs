@@ -85,6 +85,15 @@ namespace TorroVia.Tests
 		}
 
 		[Fact]
+		public void QuotedPrintableEscapesEachUtf8ByteAndDecodesThemBack()
+		{
+			byte[] text = System.Text.Encoding.UTF8.GetBytes("caf\u00e9 \u20ac\r\n");
+			byte[] encoded = Run(new QuotedPrintableEncoder(), text);
+			Assert.Equal("caf=C3=A9 =E2=82=AC\r\n", System.Text.Encoding.ASCII.GetString(encoded));
+			Assert.Equal(text, Run(new QuotedPrintableDecoder(), encoded));
+		}
+
+		[Fact]
 		public void UUEncodesLinesWithTheirLengthCharacter()
 		{
 			// "Cat" is the classic uuencode example; each line starts with chr(32 + count).
@@ -105,6 +114,13 @@ namespace TorroVia.Tests
 			Assert.Equal('M', first[0]);
 			Assert.Equal("\r\n", first.Substring(61));
 			Assert.Equal(data, Run(new UUDecoder(), encoded));
+		}
+
+		[Fact]
+		public void UUDecodesLinesWithTrailingSpacesTrimmedAndStopsAtTheClosingLines()
+		{
+			// "Cat" and two zero bytes end in four spaces, trimmed off here; "`" and "end" close.
+			Assert.Equal(new byte[] { 0x43, 0x61, 0x74, 0, 0 }, Run(new UUDecoder(), Ascii("%0V%T\r\n`\r\nend\r\n")));
 		}
 
 		// Text encoders read UTF-8 and write the target encoding; decoders write UTF-8 back.
@@ -141,6 +157,18 @@ namespace TorroVia.Tests
 			Assert.Equal(eight, Decode(new Utf7Decoder(), System.Text.Encoding.UTF7, eight));
 			Assert.Equal(sixteen, Decode(new UnicodeDecoder(), System.Text.Encoding.Unicode, sixteen));
 			Assert.Equal(sixteen, Decode(new BigEndianUnicodeDecoder(), System.Text.Encoding.BigEndianUnicode, sixteen));
+		}
+
+		// A surrogate pair that straddles the encoders' 4,096-character reads comes out whole.
+		[Fact]
+		public void TextEncodersKeepASurrogatePairSplitAcrossReads()
+		{
+			string text = new string('a', 4095) + "\U0001F389";
+			byte[] utf8 = System.Text.Encoding.UTF8.GetBytes(text);
+			Assert.Equal(utf8, Run(new Utf8Encoder(), utf8));
+			Assert.Equal(text, System.Text.Encoding.UTF7.GetString(Run(new Utf7Encoder(), utf8)));
+			Assert.Equal(System.Text.Encoding.Unicode.GetBytes(text), Run(new UnicodeEncoder(), utf8));
+			Assert.Equal(System.Text.Encoding.BigEndianUnicode.GetBytes(text), Run(new BigEndianUnicodeEncoder(), utf8));
 		}
 
 		private static string Decode(IDecoder decoder, System.Text.Encoding encoding, string text)

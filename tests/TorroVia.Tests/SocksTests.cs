@@ -120,12 +120,14 @@ namespace TorroVia.Tests
 
 		/// <summary>
 		/// A destination that speaks first: a one-connection SOCKS server sends its reply and the
-		/// destination's first line in one send, and that line stays for the Tcp.
+		/// destination's first line in one send, and that line stays for the Tcp. A host name that
+		/// only the proxy knows goes to a SOCKS5 proxy to resolve.
 		/// </summary>
 		[Theory]
-		[InlineData(4)]
-		[InlineData(5)]
-		public void LineThatCameWithTheProxysReplyIsKept(int version)
+		[InlineData(4, "127.0.0.1")]
+		[InlineData(5, "127.0.0.1")]
+		[InlineData(5, "proxy-only.invalid")]
+		public void LineThatCameWithTheProxysReplyIsKept(int version, string host)
 		{
 			int port = Peer.Serve(peer =>
 			{
@@ -149,7 +151,7 @@ namespace TorroVia.Tests
 			using (Tcp tcp = new Tcp(proxy))
 			{
 				tcp.Timeout = 5000;
-				tcp.Connect("127.0.0.1", 25);
+				tcp.Connect(host, 25);
 				Assert.Equal("220 ready\r\n", System.Text.Encoding.ASCII.GetString(tcp.Search(Peer.Bytes("\r\n"))));
 			}
 		}

@@ -164,6 +164,41 @@ namespace TorroVia.Tests
 			Assert.IsType<ApplicationException>(Open(client, Server("ip", true), false));
 		}
 
+		[Fact]
+		public void PeerThatClosesDuringTheHandshakeFailsItInsteadOfHanging()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			new TcpClient("127.0.0.1", port).Close();
+			Tcp server = Server("ip", false);
+			Assert.True(ThrowsWithin(() => server.Socket = listener.AcceptSocket()));
+			// This peer takes the client's opening token, then closes.
+			Thread peer = new Thread(() => { using( Socket s = listener.AcceptSocket() ) { s.Receive(new byte[256]); } });
+			peer.Start();
+			Assert.True(ThrowsWithin(() => Client().Connect("127.0.0.1", port)));
+			listener.Stop();
+		}
+
+		static bool ThrowsWithin(ThreadStart start)
+		{
+			bool threw = false;
+			Thread thread = new Thread(() =>
+			{
+				try
+				{
+					start();
+				}
+				catch( Exception )
+				{
+					threw = true;
+				}
+			});
+			thread.IsBackground = true;
+			thread.Start();
+			return thread.Join(10000) && threw;
+		}
+
 		Tcp Server(string certificate, bool clientauthentication)
 		{
 			Tcp tcp = Client();

@@ -124,5 +124,26 @@ namespace TorroVia.Tests
 				Directory.Delete(dir, true);
 			}
 		}
+
+		[Fact]
+		public void FileUnitClosedByAReaderAroundItIsDeleted()
+		{
+			string dir = NewFolder();
+			try
+			{
+				StorageUnit unit = new FileStorageProvider(dir).GetStorageUnit(null);
+				unit.Write(new byte[] { 0x41 }, 0, 1);
+				unit.Position = 0;
+				using (StreamReader reader = new StreamReader(unit))
+				{
+					Assert.Equal("A", reader.ReadToEnd());
+				}
+				Assert.Empty(Directory.GetFiles(dir));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
 	}
 }

@@ -32,18 +32,23 @@ namespace TorroVia.Encoding
 		/// <param name="destination">The encoded result of the source stream.</param>
 		public void Encode(Stream source, Stream destination)
 		{
-			BinaryReader br = new BinaryReader(source);
+			// A StreamReader, unlike BinaryReader, can end a read between the two halves of a
+			// surrogate pair instead of throwing.
+			StreamReader br = new StreamReader(source, new UTF8Encoding(false), false);
 
 			char[] buff = new char[BUFFER_SIZE];
 			byte[] temp = null;
 			int read = 0;
 			int bytecount = 0;
 
+			// One encoder for the whole stream keeps a high surrogate that ends one read for the
+			// low one that starts the next.
+			System.Text.Encoder encoder = System.Text.Encoding.BigEndianUnicode.GetEncoder();
 			while( ( read = br.Read(buff,0,BUFFER_SIZE) ) > 0 )
 			{
-				bytecount = System.Text.Encoding.BigEndianUnicode.GetEncoder().GetByteCount(buff,0,read,false);
+				bytecount = encoder.GetByteCount(buff,0,read,false);
 				temp = new byte[bytecount];
-				read = System.Text.Encoding.BigEndianUnicode.GetEncoder().GetBytes(buff,0,read,temp,0,true);
+				read = encoder.GetBytes(buff,0,read,temp,0,false);
 				destination.Write(temp,0,read);
 			}
 		}

@@ -38,6 +38,9 @@ namespace TorroVia.Encoding
 			int nByte;
 			string hexString;
 			int hexCode;
+			System.Text.Encoder utf8 = System.Text.Encoding.UTF8.GetEncoder();
+			byte[] bytes = new byte[8];
+			int count;
 			while( (line = sr.ReadLine()) != null )
 			{
 				string newLine = "";
@@ -56,13 +59,19 @@ namespace TorroVia.Encoding
 					}
 					else
 					{
-						hexString = nByte.ToString("X2");
-						newLine += "=";
+						// Each byte of the character in UTF-8, the encoding the source is read in,
+						// gets its own escape; a high surrogate's bytes come with the low one.
+						count = utf8.GetBytes(new char[] { cByte }, 0, 1, bytes, 0, false);
+						for( int i = 0; i < count; i++ )
+						{
+							hexString = bytes[i].ToString("X2");
+							newLine += "=";
 
-						if( hexString.Length < 2 )
-							newLine += "0";
+							if( hexString.Length < 2 )
+								newLine += "0";
 
-						newLine += hexString;
+							newLine += hexString;
+						}
 					}
 				}
 

@@ -32,7 +32,9 @@ namespace TorroVia.Encoding
 		/// <param name="destination">The destination stream for the encoded results.</param>
 		public void Encode(Stream source, Stream destination)
 		{
-			BinaryReader br = new BinaryReader(source);
+			// A StreamReader, unlike BinaryReader, can end a read between the two halves of a
+			// surrogate pair instead of throwing.
+			StreamReader br = new StreamReader(source, new UTF8Encoding(false), false);
 
 			char[] buff = new char[BUFFER_SIZE];
 			byte[] temp = null;

@@ -52,9 +52,17 @@ namespace TorroVia.Encoding
 
 				if( charcount > 0 ) 
 				{
+					// Spaces trimmed off the end are put back, up to the four-character groups
+					// that the count needs.
+					line = line.PadRight((charcount + 2) / 3 * 4);
 					debuff = System.Text.Encoding.Default.GetBytes(line);
 					debuff = DecodeLine(debuff);
 					destination.Write(debuff,0,charcount);
+				}
+				else
+				{
+					// A line with a count of 0 ends the data; the "end" line follows it.
+					break;
 				}
 			}
 		}

@@ -109,17 +109,24 @@ namespace TorroVia.Net
 			buffer.Write((byte)0x01);
 			// RSV Field
 			buffer.Write((byte)0x00);
-			// ATYP Field
-			buffer.Write((byte)0x01);
-			
-			IPAddress ip = GetIPAddress(host);
+			IPAddress ip = null;
 
-			if (ip != null)
+			if (IPAddress.TryParse(host, out ip) && ip.AddressFamily == AddressFamily.InterNetwork)
 			{
+				// ATYP Field, an IPv4 address
+				buffer.Write((byte)0x01);
 				foreach (string p in ip.ToString().Split('.'))
 				{
 					buffer.Write(Convert.ToByte(p));
 				}
+			}
+			else
+			{
+				// ATYP Field, a domain name, which the proxy resolves
+				byte[] name = System.Text.Encoding.ASCII.GetBytes(host);
+				buffer.Write((byte)0x03);
+				buffer.Write((byte)name.Length);
+				buffer.Write(name);
 			}
 
 			buffer.Write((byte)((port & 0xFF00) >> 8)); // Port, high part

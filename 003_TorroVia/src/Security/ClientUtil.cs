@@ -38,8 +38,8 @@ namespace TorroVia.Security
 
 		/// <summary>
 		/// Runs the whole client handshake over a connected socket. It returns any bytes received
-		/// past the end of the handshake, or null. It throws if the handshake cannot start or the
-		/// server is not accepted.
+		/// past the end of the handshake, or null. It throws if the handshake cannot start or fails,
+		/// or the server is not accepted.
 		/// </summary>
 		public byte[] Negotiate(Socket socket)
 		{
@@ -248,7 +248,8 @@ namespace TorroVia.Security
 		/// <summary>
 		/// Feeds server tokens into the context while the result is continue, incomplete message or
 		/// incomplete credentials. When firstread is false, the first pass skips the socket read.
-		/// On success it returns the bytes the provider left unconsumed.
+		/// On success it returns the bytes the provider left unconsumed. It throws if the provider
+		/// fails the handshake or the server closes the connection during it.
 		/// </summary>
 		private byte[] NegotiateLoop(Socket socket, bool firstread)
 		{
@@ -277,6 +278,10 @@ namespace TorroVia.Security
 					if( firstread )
 					{
 						dieiferr = socket.Receive(buffer, 0, 8192, SocketFlags.None);
+						if( dieiferr == 0 )
+						{
+							throw new System.ApplicationException("The server closed the connection during the handshake.");
+						}
 						input.Write(buffer, 0, dieiferr);
 					}
 					else
@@ -337,6 +342,11 @@ namespace TorroVia.Security
 							// can't redo it
 							throw new System.ApplicationException("Unable to aquire client credentials to send to the server.");
 						}
+					}
+					else if( result < 0 )
+					{
+						// The provider failed the handshake; an alert it made was sent above.
+						throw new System.ApplicationException("The handshake failed(0x" + result.ToString("X2") + ")");
 					}
 					else if( i[1]._type == (uint)InputBuffer.SECBUFFER_EXTRA )
 					{

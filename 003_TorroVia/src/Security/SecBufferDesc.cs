@@ -90,7 +90,7 @@ namespace TorroVia.Security
 				{
 					Marshal.WriteInt32(pointer, itemheaderoffset, 0);
 					Marshal.WriteInt32(pointer, itemheaderoffset+4, (int)(item._type));
-					Marshal.WriteInt32(pointer, itemheaderoffset+8, 0);
+					Marshal.WriteIntPtr(pointer, itemheaderoffset+8, IntPtr.Zero);
 				}
 				itemheaderoffset += Marshal.SizeOf(typeof(uint)) * 2 + IntPtr.Size;
 				j++;

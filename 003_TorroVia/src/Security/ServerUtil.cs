@@ -240,6 +240,10 @@ namespace TorroVia.Security
 					if (firstread)
 					{
 						br = socket.Receive(buffer, 0, 8192, SocketFlags.None);
+						if (br == 0)
+						{
+							throw new Exception("The client closed the connection during the handshake.");
+						}
 						fromserver.Write(buffer, 0, br);
 					}
 					else

@@ -8,9 +8,10 @@ namespace TorroVia.Storage
 		public FileStorageUnit(string filename, bool persist)
 		{
 			_persist = persist;
+			// FileMode.Create truncates an existing file with this name. The name is kept only
+			// once the file is open, so a failed open leaves no file for the finalizer to delete.
+			_stream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite);
 			_filename = filename;
-			// FileMode.Create truncates an existing file with this name.
-			_stream = new FileStream(_filename, FileMode.Create, FileAccess.ReadWrite);
 		}
 
 		~FileStorageUnit()

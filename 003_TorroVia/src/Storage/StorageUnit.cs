@@ -23,6 +23,14 @@ namespace TorroVia.Storage
 			_disposed = true;
 		}
 
+		/// <summary>
+		/// Closing the unit as a stream, or disposing a reader or writer around it, disposes it.
+		/// </summary>
+		public override void Close()
+		{
+			Dispose();
+		}
+
 		#region "Stream overrides"
 
 		public override bool CanRead
