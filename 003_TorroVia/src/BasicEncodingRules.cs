@@ -501,10 +501,11 @@ namespace TorroVia
 
 			sid = ToSid(memoid);
 
-			// The first subidentifier holds two components. For example 43 gives "1.3".
-			decOid += Convert.ToString(sid / 40);
+			// The first subidentifier holds two components. For example 43 gives "1.3"; from 80
+			// on the first is 2, so 120 gives "2.40".
+			decOid += Convert.ToString(sid < 80 ? sid / 40 : 2);
 			decOid += ".";
-			decOid += Convert.ToString(sid % 40);
+			decOid += Convert.ToString(sid < 80 ? sid % 40 : sid - 80);
 
 			while(memoid.Length != memoid.Position)
 			{

@@ -141,7 +141,7 @@ namespace TorroVia.Debug
 			}
 		}
 		
-		private bool AddCarriageReturnLineFeed
+		public bool AddCarriageReturnLineFeed
 		{
 			get { return _postCRLF; }
 			set	{ _postCRLF = value; }
@@ -161,27 +161,32 @@ namespace TorroVia.Debug
 		public override void TraceEvent(object sender, TraceEventArgs e)
 		{
 			FileStream fs = new FileStream(_filename, FileMode.Append, System.IO.FileAccess.Write);
-			switch (e.Direction)
+			try
 			{
-				case TraceDirection.Sending:
-					if (_sendprompt != null)
-						fs.Write(_sendprompt, 0, _sendprompt.Length);
-					break;
-				case TraceDirection.Receiving:
-					if (_receiveprompt != null)
-						fs.Write(_receiveprompt, 0, _receiveprompt.Length);
-					break;
-				case TraceDirection.Neutral:
-					if (_neutralprompt != null)
-						fs.Write(_neutralprompt, 0, _neutralprompt.Length);
-					break;
-			}
+				switch (e.Direction)
+				{
+					case TraceDirection.Sending:
+						if (_sendprompt != null)
+							fs.Write(_sendprompt, 0, _sendprompt.Length);
+						break;
+					case TraceDirection.Receiving:
+						if (_receiveprompt != null)
+							fs.Write(_receiveprompt, 0, _receiveprompt.Length);
+						break;
+					case TraceDirection.Neutral:
+						if (_neutralprompt != null)
+							fs.Write(_neutralprompt, 0, _neutralprompt.Length);
+						break;
+				}
 
-			fs.Write(e.Buffer, e.Offset, e.Size);
-			if (_postCRLF)
-				fs.Write(_crlf, 0, _crlf.Length);
-			
-			fs.Close();
+				fs.Write(e.Buffer, e.Offset, e.Size);
+				if (_postCRLF)
+					fs.Write(_crlf, 0, _crlf.Length);
+			}
+			finally
+			{
+				fs.Close();
+			}
 		}
 		
 		#endregion			// Interface ITraceConsumer

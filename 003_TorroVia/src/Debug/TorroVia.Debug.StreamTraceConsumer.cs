@@ -16,7 +16,7 @@ namespace TorroVia.Debug
 		private byte[]  _sendprompt = null;
 		private byte[]  _receiveprompt = null;
 		private byte[]  _neutralprompt = null;
-		private byte[]  _crlf = { 0x13, 0x10 };
+		private byte[]  _crlf = { 0x0d, 0x0a };	// CARRIAGE RETURN, LINE FEED
 		private bool	_postCRLF = false;		// add crlf after each data block?
 
 		#endregion			// Class Members
@@ -130,7 +130,7 @@ namespace TorroVia.Debug
 			}
 		}
 		
-		private bool AddCarriageReturnLineFeed
+		public bool AddCarriageReturnLineFeed
 		{
 			get { return _postCRLF; }
 			set	{ _postCRLF = value; }

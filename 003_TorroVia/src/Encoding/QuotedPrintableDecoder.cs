@@ -48,7 +48,7 @@ namespace TorroVia.Encoding
 						tempLine = tempLine.Remove(tempLine.Length-1,1);
 						addnewline = false;
 					}
-					while( ( index = tempLine.IndexOf("=") ) > -1 )
+					while( ( index = tempLine.IndexOf("=") ) > -1 && index + 3 <= tempLine.Length )
 					{
 						line += tempLine.Substring(0,index);
 						line += ConvertValue(tempLine.Substring(index,3));

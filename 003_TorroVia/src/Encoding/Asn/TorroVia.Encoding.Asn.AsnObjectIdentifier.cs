@@ -133,14 +133,21 @@ namespace TorroVia.Encoding.Asn
 				// Only the declared length is cut out, so sub-identifier parsing stays inside this
 				// element.
 				byte[] b = buffer.Cut(0, (int)l);
+				if (l == 0)
+				{
+					// no contents, the empty identifier
+					_objectidentifier = val;
+					return;
+				}
 				ByteBuffer bbuf = new ByteBuffer(b, 0, (int)l);
 				uint ui = ParseSubId(bbuf);
-				// Splits the first value back into two arcs, so 42 becomes "1.2".
-				uint lo = ui % 40;
+				// Splits the first value back into two arcs, so 42 becomes "1.2"; from 80 on the
+				// first arc is 2, so 120 becomes "2.40".
+				uint lo = ui < 80 ? ui % 40 : ui - 80;
 
 				val += ((ui - lo) / 40).ToString();
 				val += ".";
-				val += (ui % 40).ToString();
+				val += lo.ToString();
 
 				while (bbuf.Length > 0)
 				{
