@@ -5,7 +5,7 @@ using Xunit;
 namespace TorroVia.Tests
 {
 	/// <summary>
-	/// ASN.1 objects through AsnApplication (J5). Expected bytes follow X.690 (BER). AsnLength
+	/// ASN.1 objects through AsnApplication. Expected bytes follow X.690 (BER). AsnLength
 	/// keeps the indefinite flag in a static field, so all decoding tests stay in this class.
 	/// </summary>
 	public class AsnTests

@@ -4,7 +4,7 @@ using Xunit;
 namespace TorroVia.Tests
 {
 	/// <summary>
-	/// BasicEncodingRules helpers (J6): lengths and contents without the tag, per X.690.
+	/// BasicEncodingRules helpers: lengths and contents without the tag, per X.690.
 	/// </summary>
 	public class BerTests
 	{

@@ -5,7 +5,7 @@ using Xunit;
 namespace TorroVia.Tests
 {
 	/// <summary>
-	/// ByteBuffer, CharBuffer, Memory and MemoryFormat (J7).
+	/// ByteBuffer, CharBuffer, Memory and MemoryFormat.
 	/// </summary>
 	public class BufferTests
 	{

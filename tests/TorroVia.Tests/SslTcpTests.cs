@@ -14,7 +14,7 @@ namespace TorroVia.Tests
 	using Encoding = System.Text.Encoding;
 
 	/// <summary>
-	/// SSL client (J16) and server (J17): two Tcp peers on 127.0.0.1 over the Schannel stand-in,
+	/// SSL client and server: two Tcp peers on 127.0.0.1 over the Schannel stand-in,
 	/// with the CA in the Root store of a temporary HOME.
 	/// </summary>
 	[Collection("CertificateStores")]

@@ -6,7 +6,7 @@ using Xunit;
 namespace TorroVia.Tests
 {
 	/// <summary>
-	/// Strings and temporary file names (J8), scratch storage (J9). The library joins folders and
+	/// Strings and temporary file names, scratch storage. The library joins folders and
 	/// names with a backslash, so these run with MONO_IOMAP=all as the README does.
 	/// </summary>
 	public class StringsStorageTests
