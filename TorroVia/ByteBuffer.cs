@@ -79,10 +79,10 @@ namespace TorroVia
 			// Compare it to see if it fits... if not then resize
 			if(amountneeded > freespace)
 			{
-				int questionableamount = amountneeded - freespace;
+				int shortfall = amountneeded - freespace;
 				// The result is always at least one block larger than the shortfall. For example
 				// with a 1024-byte block, needing 10 bytes with 0 free allocates 1024.
-				int blocksneeded = ((questionableamount / _blocksize) + 1);
+				int blocksneeded = ((shortfall / _blocksize) + 1);
 
 				int tmpsize = _buffersize + (blocksneeded * _blocksize);
 				byte[] tmpbuffer = new byte[tmpsize];
@@ -174,7 +174,7 @@ namespace TorroVia
 				// throw IndexOutOfRangeException instead.
 				if(_buffer != null && index < _datasize)
 				{
-					val = (byte)_buffer[index];
+					val = _buffer[index];
 				}
 				else
 				{
@@ -320,7 +320,7 @@ namespace TorroVia
 			{
 				if(_position < _datasize)
 				{
-					val = (byte)_buffer.GetValue(_position);
+					val = _buffer[_position];
 					_position++;
 				}
 			}

@@ -79,10 +79,10 @@ namespace TorroVia
 			// Compare it to see if it fits... if not then resize
 			if(amountneeded > freespace)
 			{
-				int questionableamount = amountneeded - freespace;
+				int shortfall = amountneeded - freespace;
 				// The result is always at least one block larger than the shortfall. For example
 				// with a 1024-char block, needing 10 chars with 0 free allocates 1024.
-				int blocksneeded = ((questionableamount / _blocksize) + 1);
+				int blocksneeded = ((shortfall / _blocksize) + 1);
 
 				int tmpsize = _buffersize + (blocksneeded * _blocksize);
 				char[] tmpbuffer = new char[tmpsize];
@@ -320,7 +320,7 @@ namespace TorroVia
 			{
 				if(_position < _datasize)
 				{
-					val = (char)_buffer.GetValue(_position);
+					val = _buffer[_position];
 					_position++;
 				}
 			}

@@ -49,7 +49,7 @@ namespace TorroVia
 				bool first = true;
 				string tmp = "";
 
-				foreach(string j in this)
+				foreach(string element in this)
 				{
 					if(first)
 					{
@@ -59,7 +59,7 @@ namespace TorroVia
 					{
 						tmp += _delimeter;
 					}
-					tmp += j;
+					tmp += element;
 				}
 
 				return tmp;
@@ -67,7 +67,7 @@ namespace TorroVia
 
 			set {
 				this.Clear();
-				int delim = -1;
+				int index = -1;
 				string v = value;
 				if(v != null)
 				{
@@ -76,17 +76,17 @@ namespace TorroVia
 						// With no delimiter, the whole input becomes one element.
 						if(_delimeter.Length > 0)
 						{
-							while((delim = v.IndexOf(_delimeter)) != -1)
+							while((index = v.IndexOf(_delimeter)) != -1)
 							{
-								string first = v.Substring(0, delim);
+								string element = v.Substring(0, index);
 								// Each element is trimmed, the last one too. Empty elements between
 								// adjacent delimiters are kept.
-								first = first.Trim();
+								element = element.Trim();
 
-								this.Add(first);
+								this.Add(element);
 
-								if(delim + _delimeter.Length < v.Length)
-									v = v.Substring(delim + _delimeter.Length, v.Length - (delim + _delimeter.Length));
+								if(index + _delimeter.Length < v.Length)
+									v = v.Substring(index + _delimeter.Length, v.Length - (index + _delimeter.Length));
 								else v = "";
 							}
 
