@@ -54,12 +54,12 @@ namespace TorroVia.Encoding
 
 		public byte[] Decode(string buffer)
 		{
-			MemoryStream stream = new MemoryStream();
+			MemoryStream output = new MemoryStream();
 			// The text is converted to bytes with the system default code page before decoding.
-			MemoryStream stream2 = new MemoryStream(System.Text.Encoding.Default.GetBytes(buffer));
-			Decode(stream2, stream);
+			MemoryStream input = new MemoryStream(System.Text.Encoding.Default.GetBytes(buffer));
+			Decode(input, output);
 
-			return stream.ToArray();
+			return output.ToArray();
 		}
 		
 		#endregion				// Algorithm Methods

@@ -25,8 +25,6 @@ namespace TorroVia.Encoding
 		/// </summary>
 		public string Encode(byte[] buffer)
 		{
-			string s = "";
-		
 			ToBase64Transform etransform = new ToBase64Transform();
 			byte[] inbytes = new byte[3];
 			byte[] outbytes = new byte[4];
@@ -69,8 +67,7 @@ namespace TorroVia.Encoding
 				sb.Append("\r\n");
 			}
 			 
-			s = sb.ToString();
-			return s;
+			return sb.ToString();
 		}
 
 		/// <summary>

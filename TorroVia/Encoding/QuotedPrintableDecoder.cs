@@ -84,12 +84,10 @@ namespace TorroVia.Encoding
 
 		private string ConvertValue(string val)
 		{
-			string ret = "";
 			string temp = val.Remove(0,1);//remove the "="
 			byte[] b = new byte[1];
 			b[0] = byte.Parse(temp,NumberStyles.HexNumber);
-			ret = System.Text.Encoding.GetEncoding(28591).GetString(b);
-			return ret;
+			return System.Text.Encoding.GetEncoding(28591).GetString(b);
 		}
 	}
 }

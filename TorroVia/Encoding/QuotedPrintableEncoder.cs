@@ -34,7 +34,6 @@ namespace TorroVia.Encoding
 			sw.NewLine = "\r\n";
 
 			string line;
-			char cByte;
 			int nByte;
 			string hexString;
 			int hexCode;
@@ -45,11 +44,9 @@ namespace TorroVia.Encoding
 			{
 				string newLine = "";
 				
-				foreach(char temp in line)
+				foreach(char cByte in line)
 				{
-					cByte = temp;
-
-					nByte = (int)cByte;
+					nByte = cByte;
 
 					if( (nByte >= 33 && nByte <= 60) || 
 						(nByte >= 62 && nByte <= 126) ||
@@ -79,7 +76,7 @@ namespace TorroVia.Encoding
 				{
 					if( line[line.Length-1] == ' ' || line[line.Length-1] == '\t' )
 					{
-						hexCode = (int)line[line.Length-1];
+						hexCode = line[line.Length-1];
 
 						newLine = newLine.Remove(newLine.Length-1,1) + "=" + hexCode.ToString("X2");
 					}

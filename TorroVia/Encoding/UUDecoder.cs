@@ -78,7 +78,7 @@ namespace TorroVia.Encoding
 
 		private byte[] DecodeBytes(byte[] buffer, int offset)
 		{
-			byte[] ascii = new byte[3];
+			byte[] decoded = new byte[3];
 
 			for(int i = offset; i < (offset+4); ++i)
 			{
@@ -90,11 +90,11 @@ namespace TorroVia.Encoding
 			byte b2 = (byte)(buffer[2+offset] - 0x20);
 			byte b3 = (byte)(buffer[3+offset] - 0x20);
 
-			ascii[0] = (byte)((b0 << 2) | (b1 >> 4)); 
-			ascii[1] = (byte)((b1 << 4) | (b2 >> 2)); 
-			ascii[2] = (byte)((b2 << 6) | b3);
+			decoded[0] = (byte)((b0 << 2) | (b1 >> 4)); 
+			decoded[1] = (byte)((b1 << 4) | (b2 >> 2)); 
+			decoded[2] = (byte)((b2 << 6) | b3);
 
-			return ascii;
+			return decoded;
 		}
 
 		private byte[] DecodeLine(byte[] buffer)

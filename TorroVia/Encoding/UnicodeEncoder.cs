@@ -33,7 +33,7 @@ namespace TorroVia.Encoding
 		{
 			// A StreamReader, unlike BinaryReader, can end a read between the two halves of a
 			// surrogate pair instead of throwing.
-			StreamReader br = new StreamReader(source, new UTF8Encoding(false), false);
+			StreamReader sr = new StreamReader(source, new UTF8Encoding(false), false);
 			
 			char[] buff = new char[BUFFER_SIZE];
 			byte[] temp = null;
@@ -43,7 +43,7 @@ namespace TorroVia.Encoding
 			// One encoder for the whole stream keeps a high surrogate that ends one read for the
 			// low one that starts the next.
 			System.Text.Encoder encoder = System.Text.Encoding.Unicode.GetEncoder();
-			while( ( read = br.Read(buff,0,BUFFER_SIZE) ) > 0 )
+			while( ( read = sr.Read(buff,0,BUFFER_SIZE) ) > 0 )
 			{
 				bytecount = encoder.GetByteCount(buff,0,read,false);
 				temp = new byte[bytecount];

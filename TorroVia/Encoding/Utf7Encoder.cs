@@ -34,13 +34,13 @@ namespace TorroVia.Encoding
 		{
 			// A StreamReader, unlike BinaryReader, can end a read between the two halves of a
 			// surrogate pair instead of throwing.
-			StreamReader br = new StreamReader(source, new UTF8Encoding(false), false);
+			StreamReader sr = new StreamReader(source, new UTF8Encoding(false), false);
 
 			char[] buff = new char[BUFFER_SIZE];
 			byte[] temp = null;
 			int read = 0;
 			int bytecount = 0; 
-			while( ( read = br.Read(buff,0,BUFFER_SIZE) ) > 0 )
+			while( ( read = sr.Read(buff,0,BUFFER_SIZE) ) > 0 )
 			{
 				bytecount = System.Text.Encoding.UTF7.GetEncoder().GetByteCount(buff,0,read,true);
 				temp = new byte[bytecount];

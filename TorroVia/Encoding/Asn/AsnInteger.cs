@@ -46,7 +46,7 @@ namespace TorroVia.Encoding.Asn
 		{
 			byte[] buffer = null;
 			ByteBuffer b = new ByteBuffer();
-			int  value = (int)_integer;
+			int  value = _integer;
 			byte l = 1;		// length of value
 			// Shifting by 7 keeps the top bit free for the sign, so 128 encodes as 02 02 00 80
 			// rather than 02 01 80. A negative value counts the bits of ~value, so -128 is 02 01 80.
@@ -87,7 +87,7 @@ namespace TorroVia.Encoding.Asn
 					v = buffer.Cut(0, 1)[0];
 
 					// convert to signed number
-					value = (int)(sbyte)v;
+					value = (sbyte)v;
 
 					// count of bytes left
 					n = l - 1;
@@ -97,7 +97,7 @@ namespace TorroVia.Encoding.Asn
 					{
 						// multiply by 256 is same thing as left shift by 8 bits
 						value <<= 8;
-						value |= (int) buffer.Cut(0, 1)[0];
+						value |= buffer.Cut(0, 1)[0];
 						
 						n -= 1;
 					}

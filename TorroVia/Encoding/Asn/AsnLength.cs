@@ -42,12 +42,12 @@ namespace TorroVia.Encoding.Asn
 				if ((b & 0x80) == 0)
 				{
 					// just the size, not a length of length and a length
-					uiLength = (uint) b;
+					uiLength = b;
 				}
 				else
 				{
 					uint ui = 0;
-					b &= (byte) 0x7f;
+					b &= 0x7f;
 					// Long form: the low seven bits count the big-endian length bytes that follow,
 					// so 82 01 2C gives 300. A count of zero (0x80) marks an indefinite length and
 					// returns 0.
@@ -58,7 +58,7 @@ namespace TorroVia.Encoding.Asn
 							throw new AsnException("Unable to decode AsnLength due to truncated buffer.");
 						}
 
-						ui = (uint) buffer.Cut(0, 1)[0];
+						ui = buffer.Cut(0, 1)[0];
 						while ((b -= 1) > 0) 
 						{
 							// A fifth significant byte is rejected before the shift would overflow
@@ -69,7 +69,7 @@ namespace TorroVia.Encoding.Asn
 							}
 
 							ui <<= 8;
-							ui |= (uint) buffer.Cut(0, 1)[0];
+							ui |= buffer.Cut(0, 1)[0];
 						}
 					}
 					else
@@ -104,7 +104,7 @@ namespace TorroVia.Encoding.Asn
 		{
 			ByteBuffer b = new ByteBuffer();
 
-			uint ui = (uint) length;
+			uint ui = length;
 
 			// lenlen starts at 0x81 and grows by one for each extra byte. Bytes are written low
 			// first and then reversed, so 300 encodes as 82 01 2C and 127 as 7F.
@@ -122,7 +122,7 @@ namespace TorroVia.Encoding.Asn
 					lenlen++;
 				}
 
-				b.Write( (byte) (lenlen & 0xff));
+				b.Write(lenlen);
 			}
 			else 
 			{

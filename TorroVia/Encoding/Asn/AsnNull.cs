@@ -22,9 +22,9 @@ namespace TorroVia.Encoding.Asn
 		{
 			if (AsnType.Decode(buffer, false) == AsnType.Null)
 			{
-				byte v = AsnType.Decode(buffer);
+				AsnType.Decode(buffer);
 				// Removes the single zero length byte that follows the tag.
-				byte[] b = buffer.Cut(0, 1);
+				buffer.Cut(0, 1);
 			}
 			else
 			{

@@ -47,7 +47,7 @@ namespace TorroVia.Encoding.Asn
 			ByteBuffer b = new ByteBuffer();
 
 			// first byte has high bit cleared
-			b.Write( (byte)(((ui & 0x7f) & 0xff)) );
+			b.Write( (byte)(ui & 0x7f) );
 
 			// remaining bytes are as defined below in the enclosed shift loop
 			while ((ui >>= 7) > 0)
@@ -68,33 +68,33 @@ namespace TorroVia.Encoding.Asn
 		{
 			ByteBuffer buffer = new ByteBuffer();
 			// break up the object identifier into the various integral pieces
-			string[] eids;
-			uint itmp;
+			string[] arcs;
+			uint subid;
 			
 			// uint.Parse throws on an empty or non-numeric arc, such as the middle of "1..2".
-			eids = _objectidentifier.Split('.');
+			arcs = _objectidentifier.Split('.');
 			// The first two arcs share one value, X*40+Y, so "1.2.840" encodes as 06 03 2A 86 48.
-			if (eids.Length > 1)
+			if (arcs.Length > 1)
 			{
 				// the first two subid s are encoded into 1 byte (X*40+Y)
-				itmp = uint.Parse(eids[0]);
-				itmp *= 40;
-				itmp += uint.Parse(eids[1]);
-				buffer.Write(GetSubIdBytes(itmp));
+				subid = uint.Parse(arcs[0]);
+				subid *= 40;
+				subid += uint.Parse(arcs[1]);
+				buffer.Write(GetSubIdBytes(subid));
 
 				// the remaining subid s are directly encoded as their integers
-				for (int i = 2; i < eids.Length; i++)
+				for (int i = 2; i < arcs.Length; i++)
 				{
-					itmp = uint.Parse(eids[i]);
-					buffer.Write(GetSubIdBytes(itmp));
+					subid = uint.Parse(arcs[i]);
+					buffer.Write(GetSubIdBytes(subid));
 				}
 			}
 			else if (_objectidentifier.Length > 0)
 			{
 				// A single arc is encoded as X*40, so "1" decodes back as "1.0".
-				itmp = uint.Parse(eids[0]);
-				itmp *= 40;						// encode as the hi order bits of msb
-				buffer.Write(GetSubIdBytes(itmp));
+				subid = uint.Parse(arcs[0]);
+				subid *= 40;						// encode as the hi order bits of msb
+				buffer.Write(GetSubIdBytes(subid));
 			}
 			
 			ByteBuffer b = new ByteBuffer();
@@ -128,7 +128,7 @@ namespace TorroVia.Encoding.Asn
 			string val = "";
 			if (AsnType.Decode(buffer,false) == AsnType.ObjectIdentifier)
 			{
-				byte v = AsnType.Decode(buffer);
+				AsnType.Decode(buffer);
 				uint l = AsnLength.Decode(buffer);
 				// Only the declared length is cut out, so sub-identifier parsing stays inside this
 				// element.

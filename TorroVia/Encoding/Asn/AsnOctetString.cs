@@ -83,7 +83,7 @@ namespace TorroVia.Encoding.Asn
 		{
 			if (AsnType.Decode(buffer,false) == AsnType.OctetString)
 			{
-				byte v = AsnType.Decode(buffer);
+				AsnType.Decode(buffer);
 				uint l = AsnLength.Decode(buffer);
 				byte[] b = buffer.Cut(0, (int)l);
 

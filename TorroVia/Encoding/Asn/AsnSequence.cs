@@ -63,7 +63,7 @@ namespace TorroVia.Encoding.Asn
 			if (AsnType.Decode(buffer,false) == AsnType.Sequence)
 			{
 				_objects.Clear();
-				byte v = AsnType.Decode(buffer);
+				AsnType.Decode(buffer);
 				bool bIndefinate = false;
 				uint l = AsnLength.Decode(buffer);
 				// A definite length cuts exactly the contents. An indefinite length takes the rest

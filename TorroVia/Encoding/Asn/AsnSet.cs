@@ -64,7 +64,7 @@ namespace TorroVia.Encoding.Asn
 			if (AsnType.Decode(buffer,false) == AsnType.SetOf)
 			{
 				_objects.Clear();
-				byte v = AsnType.Decode(buffer);
+				AsnType.Decode(buffer);
 				bool bIndefinate = false;
 				uint l = AsnLength.Decode(buffer);
 				byte[] b = null;
