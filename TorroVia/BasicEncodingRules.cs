@@ -131,8 +131,7 @@ namespace TorroVia
 		/// </summary>
 		public static byte[] FromNull()
 		{
-			byte[] tmp = new byte[1];
-			return tmp;
+			return new byte[1];
 		}
 
 		/// <summary>
@@ -145,7 +144,7 @@ namespace TorroVia
 		{
 			// 0x81 is the long form with one length byte, and it goes up by one for each extra
 			// byte. For example 300 becomes 0x82 0x01 0x2C.
-			byte i = 0x81;
+			byte lenlen = 0x81;
 
 			MemoryStream memoryStream = new MemoryStream();
 			// Lengths up to 127 use the one-byte short form.
@@ -155,9 +154,9 @@ namespace TorroVia
 				while((length >>= 8) != 0)
 				{
 					memoryStream.WriteByte((byte)length);
-					i++;
+					lenlen++;
 				}
-				memoryStream.WriteByte(i);
+				memoryStream.WriteByte(lenlen);
 			}
 			else
 			{
@@ -206,7 +205,7 @@ namespace TorroVia
 			// Shifting by 7 and then by 1 moves a whole byte each pass, but the test after the
 			// 7-bit shift adds a leading byte whenever bit 7 is set. For example 200 becomes 02 00
 			// C8, so the value is not read back as negative.
-			while((val = (UInt32)(val >> 7)) != 0)
+			while((val = val >> 7) != 0)
 			{
 				// Divide by 2
 				val >>= 1;
@@ -228,7 +227,7 @@ namespace TorroVia
 			byte bytecount = 0x01;
 
 			memorystream.WriteByte(Convert.ToByte(val & 0xFF));
-			while((val = (UInt64)(val >> 7)) != 0)
+			while((val = val >> 7) != 0)
 			{
 				// Divide by 2
 				val >>= 1;
@@ -257,14 +256,14 @@ namespace TorroVia
 				bool done = false;
 				uint val = 0;
 				uint seqcount = 0;
-				bool volmode = false;
+				bool writesubid = false;
 
 				// Components are encoded from last to first and reversed at the end. Index 1 is
 				// skipped because the first two components share one subidentifier, 40 * first +
 				// second.
 				for(int i = tokens.Length - 1; !done; i--)
 				{
-					volmode = false;
+					writesubid = false;
 					if(i == 0)
 					{
 						done = true;
@@ -275,22 +274,22 @@ namespace TorroVia
 							// A single-component OID encodes just 40 * first.
 							val += uint.Parse(tokens[i + 1]);
 						}
-						volmode = true;
+						writesubid = true;
 					}
 					else if(i > 1)
 					{
 						val = uint.Parse(tokens[i]);
-						volmode = true;
+						writesubid = true;
 					}
 
-					if(volmode)
+					if(writesubid)
 					{
 						seqcount++;
 						// The low seven bits are written without the continuation flag and the
 						// higher groups with it. After reversal only the final byte of each
 						// subidentifier has bit 7 clear.
 						memorystream.WriteByte(Convert.ToByte(val & 0x7F));
-						while((val = (uint)(val >> 7)) != 0)
+						while((val = val >> 7) != 0)
 						{
 							seqcount++;
 							memorystream.WriteByte(Convert.ToByte((val & 0x7F) | 0x80));
@@ -348,7 +347,7 @@ namespace TorroVia
 			{
 				MemoryStream memorystream = new MemoryStream();
 
-				byte[] enclength = BasicEncodingRules.FromLength(Convert.ToUInt64(4));
+				byte[] enclength = BasicEncodingRules.FromLength(4);
 				memorystream.Write(enclength, 0, enclength.Length);
 
 				for(int i = 0; i < 4; i++)
@@ -392,7 +391,7 @@ namespace TorroVia
 			byte b = (byte)memorystream.ReadByte();
 			if(b < 0x80)
 			{
-				len = (uint)b;
+				len = b;
 			}
 			else
 			{
