@@ -106,26 +106,26 @@ namespace TorroVia.Security
 		/// </summary>
 		public void Shutdown(Socket socket)
 		{
-			int tmp = 0;
-			SecBufferDesc i = new SecBufferDesc();
-			SecBufferDesc o = null;
+			int outflags = 0;
+			SecBufferDesc outbuffers = new SecBufferDesc();
+			SecBufferDesc inbuffers = null;
 
-			i.Add(InputBuffer.SECBUFFER_TOKEN, BitConverter.GetBytes(SSPI.SCHANNEL_SHUTDOWN));
+			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, BitConverter.GetBytes(SSPI.SCHANNEL_SHUTDOWN));
 
-			IntPtr ptr = i.ToPtr();
+			IntPtr ptr = outbuffers.ToPtr();
 			SSPI.ApplyControlToken(this._context, ptr);
 			SecBufferDesc.Free(ptr);
 
-			// i is reused as the output descriptor, with one empty token slot for the provider to
-			// fill. o stays null, so no input is passed.
-			i.Clear();
-			i.Add(InputBuffer.SECBUFFER_TOKEN, null);
-			o = null;
+			// outbuffers is reused as the output descriptor, with one empty token slot for the
+			// provider to fill. inbuffers stays null, so no input is passed.
+			outbuffers.Clear();
+			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, null);
+			inbuffers = null;
 
-			this.Process(ref o, ref i, ref tmp);
-			if( i[0].Data != null && i[0].Data.Length > 0 )
+			this.Process(ref inbuffers, ref outbuffers, ref outflags);
+			if( outbuffers[0].Data != null && outbuffers[0].Data.Length > 0 )
 			{
-				socket.Send(i[0].Data, 0, i[0].Data.Length, SocketFlags.None);
+				socket.Send(outbuffers[0].Data, 0, outbuffers[0].Data.Length, SocketFlags.None);
 			}
 
 			this.Cleanup();
@@ -153,24 +153,24 @@ namespace TorroVia.Security
 
 			// On an incomplete message the buffers are not read back, so message keeps the
 			// original descriptor.
-			if( status != (int)SSPI.SEC_E_INCOMPLETE_MESSAGE )
+			if( status != SSPI.SEC_E_INCOMPLETE_MESSAGE )
 			{
 				message = SecBufferDesc.FromIntPtr(msgptr);
 			}
 			SecBufferDesc.Free(msgptr);
 
-			if( status == 0 || status == (int)SSPI.SEC_I_RENEGOTIATE )
+			if( status == SSPI.SEC_E_OK || status == SSPI.SEC_I_RENEGOTIATE )
 			{
 				byte[] plain = null;
 				byte[] extradata = null;
 
 				for( int i = 1; i < message.Count; i++ )
 				{
-					if( message[i]._type == (uint)InputBuffer.SECBUFFER_DATA )
+					if( message[i]._type == InputBuffer.SECBUFFER_DATA )
 					{
 						plain = message[i].Data;
 					}
-					if( message[i]._type == (uint)InputBuffer.SECBUFFER_EXTRA )
+					if( message[i]._type == InputBuffer.SECBUFFER_EXTRA )
 					{
 						extradata = message[i].Data;
 					}
@@ -185,17 +185,17 @@ namespace TorroVia.Security
 				}
 				// The handshake resumes without reading first. Its leftover bytes replace any
 				// extra found in this record.
-				if( status == (int)SSPI.SEC_I_RENEGOTIATE )
+				if( status == SSPI.SEC_I_RENEGOTIATE )
 				{
 					extra = NegotiateLoop(socket, false);
 				}
 			}
-			else if( status == (int)SSPI.SEC_E_INCOMPLETE_MESSAGE )
+			else if( status == SSPI.SEC_E_INCOMPLETE_MESSAGE )
 			{
 				extra = buffer;
 			}
 			// The peer has shut the connection down: no plaintext, and no error.
-			else if( status != (int)SSPI.SEC_I_CONTEXT_EXPIRED )
+			else if( status != SSPI.SEC_I_CONTEXT_EXPIRED )
 			{
 				throw new System.ApplicationException("Error decrypting message(0x" + status.ToString("X2") + ")");
 			}
@@ -224,7 +224,7 @@ namespace TorroVia.Security
 			message = SecBufferDesc.FromIntPtr(messagePtr);
 			SecBufferDesc.Free(messagePtr);
 
-			if( status == 0 )
+			if( status == SSPI.SEC_E_OK )
 			{
 				// These lengths are read back after the call and can differ from the requested
 				// sizes.
@@ -265,7 +265,7 @@ namespace TorroVia.Security
 			i = new SecBufferDesc();
 
 			int result = 0;
-			int dieiferr = 0;
+			int received = 0;
 
 			result = SSPI.SEC_I_CONTINUE_NEEDED;
 
@@ -277,12 +277,12 @@ namespace TorroVia.Security
 				{
 					if( firstread )
 					{
-						dieiferr = socket.Receive(buffer, 0, 8192, SocketFlags.None);
-						if( dieiferr == 0 )
+						received = socket.Receive(buffer, 0, 8192, SocketFlags.None);
+						if( received == 0 )
 						{
 							throw new System.ApplicationException("The server closed the connection during the handshake.");
 						}
-						input.Write(buffer, 0, dieiferr);
+						input.Write(buffer, 0, received);
 					}
 					else
 					{
@@ -312,7 +312,7 @@ namespace TorroVia.Security
 				{
 					if( result == SSPI.SEC_E_OK )
 					{
-						if( i[1]._type == (uint)InputBuffer.SECBUFFER_EXTRA )
+						if( i[1]._type == InputBuffer.SECBUFFER_EXTRA )
 						{
 							// The trailing bytes past the handshake are already application data.
 							extra = input.Copy(input.Length - i[1].Data.Length, i[1].Data.Length);
@@ -348,7 +348,7 @@ namespace TorroVia.Security
 						// The provider failed the handshake; an alert it made was sent above.
 						throw new System.ApplicationException("The handshake failed(0x" + result.ToString("X2") + ")");
 					}
-					else if( i[1]._type == (uint)InputBuffer.SECBUFFER_EXTRA )
+					else if( i[1]._type == InputBuffer.SECBUFFER_EXTRA )
 					{
 						// The provider left i[1].Data.Length trailing bytes unused, and the next
 						// pass must begin with them.
@@ -375,8 +375,8 @@ namespace TorroVia.Security
 			IntPtr inptr = IntPtr.Zero;
 			IntPtr outptr = IntPtr.Zero;
 			IntPtr ctx = IntPtr.Zero;
-			IntPtr outx = IntPtr.Zero;
-			int attr = SSPI.ISC_REQ_SEQUENCE_DETECT | SSPI.ISC_REQ_REPLAY_DETECT | SSPI.ISC_REQ_CONFIDENTIALITY  |  SSPI.ISC_RET_EXTENDED_ERROR  | SSPI.ISC_REQ_ALLOCATE_MEMORY  |  SSPI.ISC_REQ_STREAM;
+			IntPtr newctx = IntPtr.Zero;
+			int contextreq = SSPI.ISC_REQ_SEQUENCE_DETECT | SSPI.ISC_REQ_REPLAY_DETECT | SSPI.ISC_REQ_CONFIDENTIALITY  |  SSPI.ISC_RET_EXTENDED_ERROR  | SSPI.ISC_REQ_ALLOCATE_MEMORY  |  SSPI.ISC_REQ_STREAM;
 			int result = 0;
 
 			if( this._context != IntPtr.Zero )
@@ -386,7 +386,7 @@ namespace TorroVia.Security
 			else
 			{
 				this._context = Marshal.AllocHGlobal(IntPtr.Size * 2);
-				outx = this._context;
+				newctx = this._context;
 			}
 			if( inputbuffers != null )
 			{
@@ -404,12 +404,12 @@ namespace TorroVia.Security
 				this._credential.Handle,
 				ctx,
 				null,
-				attr,
+				contextreq,
 				0,
 				SSPI.SECURITY_NATIVE_DREP,
 				inptr,
 				0,
-				outx,
+				newctx,
 				outptr,
 				ref dwSSPIOutFlags,
 				IntPtr.Zero
@@ -433,7 +433,7 @@ namespace TorroVia.Security
 			Certificate cert = null;
 			IntPtr pointer = IntPtr.Zero;
 			// A zero result means a certificate context was returned.
-			if( SSPI.QueryContextAttributesCertificate(this._context, SecurityConstants.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref pointer) == 0 )
+			if( SSPI.QueryContextAttributesCertificate(this._context, SecurityConstants.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref pointer) == SSPI.SEC_E_OK )
 			{
 				cert = new Certificate(pointer);
 			}

@@ -12,7 +12,7 @@ namespace TorroVia.Security
 	{
 		internal Credential(SecureProtocol protocol, bool serveruse, Certificate certificate)
 		{
-			this.Aquire(protocol, serveruse, certificate);
+			this.Acquire(protocol, serveruse, certificate);
 		}
 		~Credential()
 		{
@@ -25,7 +25,7 @@ namespace TorroVia.Security
 				return _handle;
 			}
 		}
-		private void Aquire(SecureProtocol protocol, bool serveruse, Certificate certificate)
+		private void Acquire(SecureProtocol protocol, bool serveruse, Certificate certificate)
 		{
 			SCHANNEL_CRED cred = new SCHANNEL_CRED();
 			cred.dwVersion = SecurityConstants.SCHANNEL_CRED_VERSION;
@@ -71,7 +71,7 @@ namespace TorroVia.Security
 				Marshal.FreeHGlobal(certptr);
 			}
 
-			if( (ret) != 0 )
+			if( ret != SSPI.SEC_E_OK )
 			{
 				throw new System.Exception("Could not create credentials(0x" + ret.ToString("X2") + ")");
 			}

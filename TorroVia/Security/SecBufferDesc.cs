@@ -108,21 +108,21 @@ namespace TorroVia.Security
 			{
 				sbd = new SecBufferDesc();
 				int count = Marshal.ReadInt32(ptr, 4);
-				IntPtr data = Marshal.ReadIntPtr(ptr, 8);
-				int j = 0;
-				int tmp = 0;
+				IntPtr buffers = Marshal.ReadIntPtr(ptr, 8);
+				int offset = 0;
+				int length = 0;
 				int type = 0;
 				for( int i = 0; i < count; i++ )
 				{
-					tmp = Marshal.ReadInt32(data, j);
-					type = Marshal.ReadInt32(data, j+4);
-					if( tmp > 0 )
+					length = Marshal.ReadInt32(buffers, offset);
+					type = Marshal.ReadInt32(buffers, offset+4);
+					if( length > 0 )
 					{
-						IntPtr x = Marshal.ReadIntPtr(data, j+8);
-						if( x != IntPtr.Zero )
+						IntPtr pointer = Marshal.ReadIntPtr(buffers, offset+8);
+						if( pointer != IntPtr.Zero )
 						{
-							byte[] bytes = new byte[tmp];
-							Marshal.Copy(x, bytes, 0, tmp);
+							byte[] bytes = new byte[length];
+							Marshal.Copy(pointer, bytes, 0, length);
 							sbd.Add((uint)type, bytes);
 						}
 						else
@@ -134,7 +134,7 @@ namespace TorroVia.Security
 					{
 						sbd.Add((uint)type, new byte[0]);
 					}
-					j += Marshal.SizeOf(typeof(uint)) * 2 + IntPtr.Size;
+					offset += Marshal.SizeOf(typeof(uint)) * 2 + IntPtr.Size;
 				}
 			}
 			return sbd;
@@ -142,16 +142,16 @@ namespace TorroVia.Security
 		internal static void Free(IntPtr secbuffer)
 		{
 			int count = Marshal.ReadInt32(secbuffer, 4);
-			IntPtr data = Marshal.ReadIntPtr(secbuffer, 8);
+			IntPtr buffers = Marshal.ReadIntPtr(secbuffer, 8);
 
-			int tmp = 0;
-			IntPtr x = IntPtr.Zero;
+			int offset = 0;
+			IntPtr pointer = IntPtr.Zero;
 
 			for( int i = 0; i < count; i++ )
 			{
-				x = Marshal.ReadIntPtr(data, tmp+8);
-				SSPI.FreeContextBuffer(x);
-				tmp += Marshal.SizeOf(typeof(uint)) * 2 + IntPtr.Size;
+				pointer = Marshal.ReadIntPtr(buffers, offset+8);
+				SSPI.FreeContextBuffer(pointer);
+				offset += Marshal.SizeOf(typeof(uint)) * 2 + IntPtr.Size;
 			}
 			Marshal.FreeHGlobal(secbuffer);
 		}

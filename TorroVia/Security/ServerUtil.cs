@@ -88,7 +88,7 @@ namespace TorroVia.Security
 			int outflags = 0;
 			SecBufferDesc outbuffers = new SecBufferDesc();
 			SecBufferDesc inbuffers = null;
-			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, BitConverter.GetBytes((int)1));
+			outbuffers.Add(InputBuffer.SECBUFFER_TOKEN, BitConverter.GetBytes(SspiProxy.SSPI.SCHANNEL_SHUTDOWN));
 			IntPtr obptr = outbuffers.ToPtr();
 			SspiProxy.SSPI.ApplyControlToken(this._context, obptr);
 			SecBufferDesc.Free(obptr);
@@ -121,7 +121,7 @@ namespace TorroVia.Security
 			status = SspiProxy.SSPI.DecryptMessage(_context, inptr, 0, IntPtr.Zero);
 			inbuffer = SecBufferDesc.FromIntPtr(inptr);
 			SecBufferDesc.Free(inptr);
-			if (status == 0 || status == 590625) // 0x90321, renegotiate
+			if (status == SspiProxy.SSPI.SEC_E_OK || status == SspiProxy.SSPI.SEC_I_RENEGOTIATE)
 			{
 				byte[] dat = null, ext = null;
 				// Index 0 held the input; the decrypted plaintext and any leftover bytes come back
@@ -153,14 +153,14 @@ namespace TorroVia.Security
 				}
 				// On a renegotiate request the handshake is run again on the same socket without
 				// reading first, and its leftover bytes replace extra.
-				if (status == 590625) // renegotiate
+				if (status == SspiProxy.SSPI.SEC_I_RENEGOTIATE)
 				{
 					extra = NegotiateLoop(socket, false);
 				}
 			}
 			else
 			{
-				if (status == unchecked((int)0x80090318))
+				if (status == SspiProxy.SSPI.SEC_E_INCOMPLETE_MESSAGE)
 				{
 					extra = buffer;
 				}
@@ -193,7 +193,7 @@ namespace TorroVia.Security
 			int result = SspiProxy.SSPI.EncryptMessage(_context, 0, outptr, 0);
 			outbuffer = SecBufferDesc.FromIntPtr(outptr);
 			SecBufferDesc.Free(outptr);
-			if (result == 0)
+			if (result == SspiProxy.SSPI.SEC_E_OK)
 			{
 				encrypted = new byte[outbuffer[0].Data.Length + outbuffer[1].Data.Length + outbuffer[2].Data.Length];
 				if (outbuffer[0].Data.Length > 0)
@@ -218,21 +218,21 @@ namespace TorroVia.Security
 			int outflags = 0;
 			SecBufferDesc inbuffers = null;
 			SecBufferDesc outbuffers = null;
-			ByteBuffer fromserver = new ByteBuffer();
+			ByteBuffer fromclient = new ByteBuffer();
 			byte[] buffer = new byte[8192];
 			inbuffers = new SecBufferDesc();
 			int status = 0;
 			int br = 0;
-			status = (int)0x90312;
+			status = SspiProxy.SSPI.SEC_I_CONTINUE_NEEDED;
 			// Starts with the continue-needed status so the loop body runs at least once; the loop
-			// keeps going while the status is continue-needed, incomplete-message (0x80090318) or
-			// the 0x90320 status.
-			while (status == 0x90312 || status == unchecked((int)0x80090318) || status == 0x90320)
+			// keeps going while the status is continue-needed, incomplete-message or
+			// incomplete-credentials.
+			while (status == SspiProxy.SSPI.SEC_I_CONTINUE_NEEDED || status == SspiProxy.SSPI.SEC_E_INCOMPLETE_MESSAGE || status == SspiProxy.SSPI.SEC_I_INCOMPLETE_CREDENTIALS)
 			{
 				// Reads from the socket only when nothing is buffered or the last token was
 				// incomplete; otherwise the bytes left over from the previous round are fed in
 				// again.
-				if (fromserver.Length == 0 || status == unchecked((int)0x80090318))
+				if (fromclient.Length == 0 || status == SspiProxy.SSPI.SEC_E_INCOMPLETE_MESSAGE)
 				{	// need more data or we need to read and have more data waiting
 					// When firstread is false (renegotiation from Decrypt) the first socket read
 					// is skipped once and firstread is set to true, so an empty token goes in on
@@ -244,7 +244,7 @@ namespace TorroVia.Security
 						{
 							throw new Exception("The client closed the connection during the handshake.");
 						}
-						fromserver.Write(buffer, 0, br);
+						fromclient.Write(buffer, 0, br);
 					}
 					else
 					{
@@ -254,15 +254,15 @@ namespace TorroVia.Security
 				inbuffers.Clear();
 				// The whole buffered input goes in as one token; the second, empty buffer is where
 				// SSPI reports any unused trailing bytes as EXTRA.
-				inbuffers.Add(InputBuffer.SECBUFFER_TOKEN, fromserver.Copy(0, fromserver.Length));
+				inbuffers.Add(InputBuffer.SECBUFFER_TOKEN, fromclient.Copy(0, fromclient.Length));
 				inbuffers.Add(InputBuffer.SECBUFFER_EMPTY, null);
 				outbuffers = null;
 				status = Process(ref inbuffers, ref outbuffers, ref outflags);
 				bool send = true;
 				switch(status)
 				{
-					case 0:
-					case 0x90312:
+					case SspiProxy.SSPI.SEC_E_OK:
+					case SspiProxy.SSPI.SEC_I_CONTINUE_NEEDED:
 						break;
 					default:
 						// On other statuses the output is sent only if the status is negative and
@@ -287,36 +287,36 @@ namespace TorroVia.Security
 						}
 					}
 				}
-				if (status == 0)
+				if (status == SspiProxy.SSPI.SEC_E_OK)
 				{
 					// Bytes past the end of the handshake are handed back to the caller as the
 					// start of application data instead of being dropped.
 					if (inbuffers[1]._type == InputBuffer.SECBUFFER_EXTRA)
 					{
-						extra = fromserver.Copy(fromserver.Length - inbuffers[1].Data.Length, inbuffers[1].Data.Length);
+						extra = fromclient.Copy(fromclient.Length - inbuffers[1].Data.Length, inbuffers[1].Data.Length);
 					}
-					fromserver.Clear();
+					fromclient.Clear();
 					break;
 				}
-				if (status < 0 && status != unchecked((int)0x80090318))
+				if (status < 0 && status != SspiProxy.SSPI.SEC_E_INCOMPLETE_MESSAGE)
 				{
 					throw new Exception("0x" + status.ToString("X"));
 				}
 				// After a consumed token the buffer keeps only the unread tail (the EXTRA bytes)
-				// or is emptied; on incomplete or 0x90320 it is kept whole so more data can be
-				// added to it.
-				if (status != unchecked((int)0x80090318) && status != 0x90320)
+				// or is emptied; on incomplete message or credentials it is kept whole so more data
+				// can be added to it.
+				if (status != SspiProxy.SSPI.SEC_E_INCOMPLETE_MESSAGE && status != SspiProxy.SSPI.SEC_I_INCOMPLETE_CREDENTIALS)
 				{
 					if (inbuffers[1]._type == InputBuffer.SECBUFFER_EXTRA)
 					{
 						// Removes the consumed prefix; for example with 100 buffered bytes and 30
 						// EXTRA bytes, the first 70 are cut and 30 remain.
-						fromserver.Cut(0, fromserver.Length - inbuffers[1].Data.Length);
-						fromserver.Position = fromserver.Length;
+						fromclient.Cut(0, fromclient.Length - inbuffers[1].Data.Length);
+						fromclient.Position = fromclient.Length;
 					}
 					else
 					{
-						fromserver.Clear();
+						fromclient.Clear();
 					}
 				}
 			}
@@ -336,7 +336,7 @@ namespace TorroVia.Security
 			IntPtr inptr = IntPtr.Zero;
 			IntPtr outptr = IntPtr.Zero;
 			int dwSSPIFlags = 0xC11C;
-			int SECURITY_STATUS = 0;
+			int result = 0;
 			if (_clientauth == true)
 			{
 				dwSSPIFlags |= ASC_REQ.MUTUAL_AUTH;
@@ -360,7 +360,7 @@ namespace TorroVia.Security
 				outputbuffers.Add(InputBuffer.SECBUFFER_TOKEN, null);
 			}
 			IntPtr outbuffptr = outputbuffers.ToPtr();
-			SECURITY_STATUS = SspiProxy.SSPI.AcceptSecurityContext(this._credential.Handle, ctx, inptr, dwSSPIFlags, 16, newctx, outbuffptr, ref dwSSPIOutFlags, IntPtr.Zero);
+			result = SspiProxy.SSPI.AcceptSecurityContext(this._credential.Handle, ctx, inptr, dwSSPIFlags, SspiProxy.SSPI.SECURITY_NATIVE_DREP, newctx, outbuffptr, ref dwSSPIOutFlags, IntPtr.Zero);
 			// The descriptors are read back before the native memory is freed, because SSPI writes
 			// buffer types and lengths into them.
 			inputbuffers = SecBufferDesc.FromIntPtr(inptr);
@@ -373,7 +373,7 @@ namespace TorroVia.Security
 			{
 				SecBufferDesc.Free(inptr);
 			}
-			return SECURITY_STATUS;
+			return result;
 		}
 
 		/// <summary>
@@ -399,7 +399,7 @@ namespace TorroVia.Security
 			IntPtr certptr = IntPtr.Zero;
 			int status = 0;
 			status = SspiProxy.SSPI.QueryContextAttributesCertificate(_context, SecurityConstants.SECPKG_ATTR_REMOTE_CERT_CONTEXT, ref certptr);
-			if (status == 0)
+			if (status == SspiProxy.SSPI.SEC_E_OK)
 			{
 				cert = new Certificate(certptr);
 			}
