@@ -100,15 +100,15 @@ namespace TorroVia.Net
 		/// <returns></returns>
 		private IPAddress GetIPAddress(string host)
 		{
-			IPAddress addy = null;
+			IPAddress address = null;
 
-			IPHostEntry ip = Dns.Resolve(host);
+			IPHostEntry hostentry = Dns.Resolve(host);
 			
 			// Only the first resolved address is used; when nothing resolves the result is null.
-			if(ip!=null && ip.AddressList.Length>0)
-				addy = new IPAddress(ip.AddressList[0].Address);
+			if(hostentry!=null && hostentry.AddressList.Length>0)
+				address = new IPAddress(hostentry.AddressList[0].Address);
 
-			return addy;
+			return address;
 		}
 
 		/// <summary>
@@ -121,12 +121,12 @@ namespace TorroVia.Net
 		{
 			IPEndPoint ipe = null;
 
-			IPAddress addy = GetIPAddress(host);
+			IPAddress address = GetIPAddress(host);
 
 			// Null is returned when the host does not resolve, and Connect then passes null to
 			// Socket.Connect.
-			if(addy!=null)
-				ipe = new IPEndPoint(addy, port);
+			if(address!=null)
+				ipe = new IPEndPoint(address, port);
 
 			return ipe;
 		}
@@ -238,30 +238,30 @@ namespace TorroVia.Net
 
 				// Bytes returned here arrived with the end of the handshake but belong to the
 				// application stream.
-				byte [] toss = _sslutil.Negotiate(_client);
+				byte [] extra = _sslutil.Negotiate(_client);
 
-				while(toss!=null && toss.Length>0)
+				while(extra!=null && extra.Length>0)
 				{
-					_cryptobuffer.Write(toss);
+					_cryptobuffer.Write(extra);
 
-					toss = null;
+					extra = null;
 
 					int err = 0;
 
 					// Application data that came in with the handshake is decrypted now, so the
 					// first Read returns it from _buffer.
-					byte [] b = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref toss);
+					byte [] b = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref extra);
 
 					if(b!=null && b.Length>0)
 						_buffer.Write(b);
 
 					// Leftover bytes of an incomplete record are kept for the next Read; whole
 					// records left over are decrypted by the next pass.
-					if(err!=0)
+					if(err!=SspiProxy.SSPI.SEC_E_OK)
 					{
-						_cryptobuffer.Write(toss);
+						_cryptobuffer.Write(extra);
 
-						toss = null;
+						extra = null;
 					}
 				}
 			}
@@ -480,7 +480,7 @@ namespace TorroVia.Net
 
 						int rd = 0;
 
-						byte [] tosend = null;
+						byte [] extra = null;
 
 						bool done = false;
 						int err = 0;
@@ -502,9 +502,9 @@ namespace TorroVia.Net
 								while(!neededmoredata)
 								{
 									// process the reply cryptobuffer
-									byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref tosend);
+									byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref extra);
 
-									if(err==0)
+									if(err==SspiProxy.SSPI.SEC_E_OK)
 									{
 										// if we have a response then buffer it
 										if(response!=null && response.Length>0)
@@ -518,9 +518,9 @@ namespace TorroVia.Net
 											_buffer.Position = 0;
 										}
 
-										// do we have more to send???
-										if(tosend!=null && tosend.Length>0)
-											_cryptobuffer.Write(tosend);
+										// is there leftover ciphertext to decrypt?
+										if(extra!=null && extra.Length>0)
+											_cryptobuffer.Write(extra);
 
 										else
 											neededmoredata =true;
@@ -528,8 +528,8 @@ namespace TorroVia.Net
 									else
 									{
 										// error correcting???
-										if(tosend!=null && tosend.Length>0)
-											_cryptobuffer.Write(tosend);
+										if(extra!=null && extra.Length>0)
+											_cryptobuffer.Write(extra);
 
 										// On a decrypt error, leftover bytes are kept and
 										// decryption waits for the next receive instead of
@@ -690,7 +690,7 @@ namespace TorroVia.Net
 						// walk the incoming stream
 						if(_sslutil!=null)
 						{
-							byte [] tosend = null;
+							byte [] extra = null;
 
 							int err = 0;
 
@@ -701,9 +701,9 @@ namespace TorroVia.Net
 							while(!neededmoredata)
 							{
 								// process the reply cryptobuffer
-								byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref tosend);
+								byte [] response = _sslutil.Decrypt(_client, _cryptobuffer.Cut(0, _cryptobuffer.Length), ref err, ref extra);
 
-								if(err==0)
+								if(err==SspiProxy.SSPI.SEC_E_OK)
 								{
 									// if we have a response then buffer it
 									if(response!=null && response.Length>0)
@@ -720,9 +720,9 @@ namespace TorroVia.Net
 										_buffer.Position = 0;
 									}
 
-									// do we have more to send???
-									if(tosend!=null && tosend.Length>0)
-										_cryptobuffer.Write(tosend);
+									// is there leftover ciphertext to decrypt?
+									if(extra!=null && extra.Length>0)
+										_cryptobuffer.Write(extra);
 
 									else
 										neededmoredata =true;
@@ -730,8 +730,8 @@ namespace TorroVia.Net
 								else
 								{
 									// error correcting???
-									if(tosend!=null && tosend.Length>0)
-										_cryptobuffer.Write(tosend);
+									if(extra!=null && extra.Length>0)
+										_cryptobuffer.Write(extra);
 
 									neededmoredata = true;
 								}

@@ -86,70 +86,70 @@ namespace TorroVia.Security.Certificates
 					Marshal.FreeHGlobal(buffer);
 				}	
 
-				CertificateContext c1 = (CertificateContext)Marshal.PtrToStructure(certificatecontext, typeof(CertificateContext));
+				CertificateContext context = (CertificateContext)Marshal.PtrToStructure(certificatecontext, typeof(CertificateContext));
 	
-				CertificateInformation ci1 = (CertificateInformation)Marshal.PtrToStructure(c1.pCertInfo, typeof(CertificateInformation));
+				CertificateInformation info = (CertificateInformation)Marshal.PtrToStructure(context.pCertInfo, typeof(CertificateInformation));
 
 				// get the serial number
-				if(ci1.SerialNumber.cbData>0)
+				if(info.SerialNumber.cbData>0)
 				{
-					bool up = false; 
+					bool done = false; 
 
 					uint    i = 0;
 
-					byte[] b = new byte[ci1.SerialNumber.cbData];
+					byte[] serial = new byte[info.SerialNumber.cbData];
 
-					Marshal.Copy(ci1.SerialNumber.pbData, b, 0, (int)ci1.SerialNumber.cbData);
+					Marshal.Copy(info.SerialNumber.pbData, serial, 0, (int)info.SerialNumber.cbData);
 
 					// The serial is stored little-endian, so it is printed from the last byte
 					// down; bytes 01 02 read as "0201".
-					i = ci1.SerialNumber.cbData-1;
+					i = info.SerialNumber.cbData-1;
 
-					while(!up)
+					while(!done)
 					{
 						// Stops after index 0 because i is unsigned and cannot go below zero.
-						if(i==0) up = true;
+						if(i==0) done = true;
 
-						_serialnumber += b[i--].ToString("X2");
+						_serialnumber += serial[i--].ToString("X2");
 					}
 
 				}
 				
 				// Joins the two 32-bit FILETIME halves into one 64-bit tick count for
 				// DateTime.FromFileTime.
-				long lval = ci1.NotBefore.dwHighDateTime;
+				long lval = info.NotBefore.dwHighDateTime;
 
 				lval <<= 32;
 
-				lval += ci1.NotBefore.dwLowDateTime;
+				lval += info.NotBefore.dwLowDateTime;
 				
 				_issueddate = DateTime.FromFileTime(lval);
 
-				lval = ci1.NotAfter.dwHighDateTime;
+				lval = info.NotAfter.dwHighDateTime;
 
 				lval <<= 32;
 
-				lval += ci1.NotAfter.dwLowDateTime;
+				lval += info.NotAfter.dwLowDateTime;
 
 				_expirationdate = DateTime.FromFileTime(lval);
 
 				// add 1 to correct from 0-2
-				_version = ci1.dwVersion + 1;
+				_version = info.dwVersion + 1;
 
 				// Only the first byte of key usage is read, so flags beyond the low eight bits are
 				// not represented.
-				IntPtr kvr = Marshal.AllocHGlobal(1);
+				IntPtr usageptr = Marshal.AllocHGlobal(1);
 
-				if(SecurityFunctions.CertGetIntendedKeyUsage(0x00010001, c1.pCertInfo, kvr, 1))
+				if(SecurityFunctions.CertGetIntendedKeyUsage(0x00010001, context.pCertInfo, usageptr, 1))
 				{
-					byte [] kv = new byte[1];
+					byte [] usage = new byte[1];
 
-					Marshal.Copy(kvr, kv, 0, 1);
+					Marshal.Copy(usageptr, usage, 0, 1);
 
-					_keyusage = (KeyUsage)kv[0];
+					_keyusage = (KeyUsage)usage[0];
 				}
 
-				Marshal.FreeHGlobal(kvr);
+				Marshal.FreeHGlobal(usageptr);
 			}
 		}
 

@@ -32,7 +32,7 @@ namespace TorroVia.Security.Certificates
 			cParam.RequestedUsage.dwType = 0;
 
 			cParam.RequestedUsage.Usage.cUsageIdentifier = 0;
-			cParam.RequestedUsage.Usage.rgpszUsageIdentifier = (IntPtr)0;
+			cParam.RequestedUsage.Usage.rgpszUsageIdentifier = IntPtr.Zero;
 
 
 			// The chain is built against the default chain engine; the resulting context is freed
@@ -79,10 +79,10 @@ namespace TorroVia.Security.Certificates
 
 				// The flags tell the policy which checks to ignore, and this value leaves the
 				// signature check active.
-				uint lval = Verify(_subject, 0xCFFF);
+				uint error = Verify(_subject, 0xCFFF);
 
 				// TRUST_E_CERT_SIGNATURE and any other chain error fail; a name mismatch is checked by MatchCommonName
-				if(lval==0 || lval==0x800B010F)
+				if(error==0 || error==0x800B010F)
 					rc = true;
 
 				return rc;
@@ -98,10 +98,10 @@ namespace TorroVia.Security.Certificates
 			{
 				bool rc = false;
 
-				uint lval = Verify(_subject, 0xCFEF);
+				uint error = Verify(_subject, 0xCFEF);
 
 				// CERT_E_UNTRUSTEDROOT and any other chain error fail; a name mismatch is checked by MatchCommonName
-				if(lval==0 || lval==0x800B010F)
+				if(error==0 || error==0x800B010F)
 					rc = true;
 
 				return rc;
@@ -117,10 +117,10 @@ namespace TorroVia.Security.Certificates
 			{
 				bool rc = false;
 
-				uint lval = Verify(_subject, 0xCFF8);
+				uint error = Verify(_subject, 0xCFF8);
 
 				// CERT_E_EXPIRED and any other chain error fail; a name mismatch is checked by MatchCommonName
-				if(lval==0 || lval==0x800B010F)
+				if(error==0 || error==0x800B010F)
 					rc = true;
 
 				return rc;
@@ -136,17 +136,17 @@ namespace TorroVia.Security.Certificates
 
 			// The name check is done by passing the caller's name as the server name under policy
 			// evaluation.
-			uint lval = Verify(commanname, 0xCFFF);
+			uint error = Verify(commanname, 0xCFFF);
 
 			// 2148204815 E1 Binary - CERT_E_CN_NO_MATCH and any other chain error fail
-			if(lval==0)
+			if(error==0)
 				rc = true;
 
 			return rc;
 		}
 	
 		/// <summary>
-		/// Internal evaluation of the CertificateExtraCertificatePolicy
+		/// Internal evaluation of CertVerifyCertificateChainPolicy with the SSL policy
 		/// </summary>
 		/// <param name="hostname"></param>
 		/// <param name="flags"></param>
